@@ -1,0 +1,1 @@
+namespace Poodle.Core.Terminal;
