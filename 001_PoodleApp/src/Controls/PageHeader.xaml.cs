@@ -55,6 +55,12 @@ public partial class PageHeader : UserControl
         Refresh();
     }
 
+    public object Layout
+    {
+        get => GetValue(LayoutProperty);
+        set => SetValue(LayoutProperty, value);
+    }
+
     public Visibility BackVisibility
     {
         get => (Visibility)GetValue(BackVisibilityProperty);

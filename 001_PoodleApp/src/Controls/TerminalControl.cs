@@ -317,7 +317,7 @@ public sealed class TerminalControl : FrameworkElement
             var cell = line.Cells[col];
             // The trailing half of a wide character has no text of its own. Skipping it keeps one
             // UTF-16 char per character and not per cell.
-            if ((cell.Flags & CellFlags.WideTrailing) != 0) continue;
+            if ((cell.Flags & CellFlags.WideTail) != 0) continue;
             // An empty cell reads as a space, so column positions still line up with text offsets.
             var chars = cell.Rune == 0 ? " " : char.ConvertFromUtf32(cell.Rune);
             // A supplementary character takes two UTF-16 chars, and both map to the same column.
@@ -592,10 +592,10 @@ public sealed class TerminalControl : FrameworkElement
             // Blanks, hidden cells and wide trailing halves draw no glyph. They still get their
             // underline or strikethrough, except trailing halves, which are covered by their
             // leading cell.
-            if (cell.Rune == 0 || cell.Rune == ' ' || (cell.Flags & (CellFlags.WideTrailing | CellFlags.Hidden)) != 0)
+            if (cell.Rune == 0 || cell.Rune == ' ' || (cell.Flags & (CellFlags.WideTail | CellFlags.Hidden)) != 0)
             {
-                if ((cell.Flags & (CellFlags.Underline | CellFlags.DoubleUnderline | CellFlags.Strikethrough)) != 0
-                    && (cell.Flags & CellFlags.WideTrailing) == 0)
+                if ((cell.Flags & (CellFlags.Underline | CellFlags.DoubleUnderline | CellFlags.Strike)) != 0
+                    && (cell.Flags & CellFlags.WideTail) == 0)
                     DrawLines(dc, in cell, x, 1, Colors2(in cell, reverseVideo).Fg);
                 x++;
                 continue;
@@ -610,7 +610,7 @@ public sealed class TerminalControl : FrameworkElement
             while (x < count)
             {
                 var next = cells[x];
-                if ((next.Flags & CellFlags.WideTrailing) != 0)
+                if ((next.Flags & CellFlags.WideTail) != 0)
                 {
                     x++;
                     continue;
@@ -662,7 +662,7 @@ public sealed class TerminalControl : FrameworkElement
 
     void DrawLines(DrawingContext dc, in Cell cell, int x, int count, Color fg)
     {
-        if ((cell.Flags & (CellFlags.Underline | CellFlags.DoubleUnderline | CellFlags.Strikethrough)) == 0) return;
+        if ((cell.Flags & (CellFlags.Underline | CellFlags.DoubleUnderline | CellFlags.Strike)) == 0) return;
         var brush = BrushOf(fg);
         // Thickness is about fontSize/14 DIPs, but never thinner than one device pixel.
         double thickness = Math.Max(1 / _pixelsPerDip, Math.Round(_fontSize / 14) / _pixelsPerDip);
@@ -677,7 +677,7 @@ public sealed class TerminalControl : FrameworkElement
             if ((cell.Flags & CellFlags.DoubleUnderline) != 0)
                 dc.DrawRectangle(brush, null, new Rect(left, Math.Max(0, y - 2 * thickness), width, thickness));
         }
-        if ((cell.Flags & CellFlags.Strikethrough) != 0)
+        if ((cell.Flags & CellFlags.Strike) != 0)
             dc.DrawRectangle(brush, null, new Rect(left, _baseline - _fontSize * 0.3, width, thickness));
     }
 

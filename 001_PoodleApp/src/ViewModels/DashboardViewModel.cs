@@ -168,7 +168,7 @@ public sealed class MonitorViewModel : ObservableObject, ILazyPage
     /// <summary>Bu sitenin yerel adresi.</summary>
     private string Origin(VirtualHost host)
     {
-        var port = _orchestrator[ServiceKind.WebServer].Definition.Port;
+        var port = _orchestrator[ServiceKind.Apache].Definition.Port;
         // The web server's configured port wins over the host's own port; if neither is positive,
         // port 80 is used.
         return $"http://127.0.0.1:{(port > 0 ? port : host.Port > 0 ? host.Port : 80)}/";
@@ -188,7 +188,7 @@ public sealed class MonitorViewModel : ObservableObject, ILazyPage
         {
             // Önce mevcut hız — öncesi olmadan "hızlandırdım" demenin anlamı yok.
             BoostMessage = Localized("Str.Boost.Measuring", "Measuring the speed now…");
-            if (!await _orchestrator.EnsureRunningAsync(ServiceKind.WebServer).ConfigureAwait(true))
+            if (!await _orchestrator.EnsureRunningAsync(ServiceKind.Apache).ConfigureAwait(true))
             {
                 BoostMessage = Localized("Str.Boost.NoServer", "The web server could not be started.");
                 return;
@@ -215,7 +215,7 @@ public sealed class MonitorViewModel : ObservableObject, ILazyPage
                 if (write)
                 {
                     BoostMessage = Localized("Str.Boost.Restarting", "Restarting the web server…");
-                    await _orchestrator[ServiceKind.WebServer].RestartAsync().ConfigureAwait(true);
+                    await _orchestrator[ServiceKind.Apache].RestartAsync().ConfigureAwait(true);
                 }
             }
 
@@ -406,7 +406,7 @@ public sealed class MonitorViewModel : ObservableObject, ILazyPage
         {
             return;
         }
-        var port = _orchestrator[ServiceKind.WebServer].Definition.Port;
+        var port = _orchestrator[ServiceKind.Apache].Definition.Port;
         var sites = Cards.Select(c =>
         {
             // Tüm siteler aynı sunucu sürecinden; öyle olmayan bir host'un

@@ -98,7 +98,7 @@ public sealed class DatabasesViewModel : ObservableObject, ILazyPage
 
         // The running state seen today, so a database server that is already going does not lose
         // the list until something starts it again; and every change of it, whatever caused it.
-        var server = orchestrator[ServiceKind.Mariadb];
+        var server = orchestrator[ServiceKind.MySql];
         _lastState = server.Current.State;
         _isRunning = _lastState == ServiceState.Running;
         // Changed can fire repeatedly with the same state; only a real transition is acted on, so
@@ -274,7 +274,7 @@ public sealed class DatabasesViewModel : ObservableObject, ILazyPage
         _loaded = true;
         // The state is read again here because an earlier change event may not have reloaded
         // anything before the page was opened.
-        IsRunning = _orchestrator[ServiceKind.Mariadb].Current.State == ServiceState.Running;
+        IsRunning = _orchestrator[ServiceKind.MySql].Current.State == ServiceState.Running;
         OnPropertyChanged(nameof(ServerName));
         await LoadAsync().ConfigureAwait(true);
     }
@@ -488,7 +488,7 @@ public sealed class DatabasesViewModel : ObservableObject, ILazyPage
         IsBusy = true;
         try
         {
-            var failure = await _orchestrator[ServiceKind.Mariadb].StartAsync();
+            var failure = await _orchestrator[ServiceKind.MySql].StartAsync();
             if (failure is not null)
             {
                 Error = failure.Reason;
@@ -501,7 +501,7 @@ public sealed class DatabasesViewModel : ObservableObject, ILazyPage
 
         // The state is read afterwards whether or not StartAsync reported a failure, since the
         // service's own state decides what the page shows.
-        IsRunning = _orchestrator[ServiceKind.Mariadb].Current.State == ServiceState.Running;
+        IsRunning = _orchestrator[ServiceKind.MySql].Current.State == ServiceState.Running;
         if (IsRunning)
         {
             await LoadAsync().ConfigureAwait(true);

@@ -752,22 +752,22 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         catch (System.Exception ex)
         {
             Poodle.Core.Logging.PoodleLog.Warn("PHP setup failed: " + ex.Message);
-            App.ReportProblem("PHP: " + ex.Message, page: "PHP");
+            App.ReportProblem("PHP: " + ex.Message, title: "PHP");
         }
 
         try
         {
-            var sslResult = await Resolve<Poodle.Core.Services.HttpsAutomation>().SyncAsync().ConfigureAwait(true);
+            var sslResult = await Resolve<Poodle.Core.Services.HttpsAutomation>().SyncAsync(false).ConfigureAwait(true);
             if (!sslResult.Ok)
             {
                 Poodle.Core.Logging.PoodleLog.Warn("Automatic HTTPS: " + sslResult.Summary);
-                App.ReportProblem(sslResult.Summary, page: "HTTPS");
+                App.ReportProblem(sslResult.Summary, title: "HTTPS");
             }
         }
         catch (System.Exception ex)
         {
             Poodle.Core.Logging.PoodleLog.Warn("Automatic HTTPS failed: " + ex.Message);
-            App.ReportProblem(ex.Message, page: "HTTPS");
+            App.ReportProblem(ex.Message, title: "HTTPS");
         }
 
         await AutoStartAsync().ConfigureAwait(true);

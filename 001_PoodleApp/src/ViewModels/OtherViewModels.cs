@@ -333,6 +333,4 @@ public sealed class TerminalTab : Mvvm.ObservableObject
     }
 }
 
-public sealed record TerminalFolder(string Label, string Path);
-
 public sealed record QuickCommand(string Label, string Command, bool IsMine = false);

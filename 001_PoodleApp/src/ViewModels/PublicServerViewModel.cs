@@ -4349,7 +4349,7 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
                     row.Address.Count(c => c == '.') == 1 ? new[] { "www." + row.Address } : null)).ToList();
 
             _tunnel.FastOrigin = _settings.Current.PublicSpeedBoost;
-            PublicTunnelResult result = await _tunnel.StartCustomDomainsAsync(origin, routes,
+            MultiPublishResult result = await _tunnel.StartCustomDomainsAsync(origin, routes,
                 maxNames: MaxSites,
                 onStep: step => System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => Message = step)).ConfigureAwait(true);
 

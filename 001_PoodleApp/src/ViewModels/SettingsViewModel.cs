@@ -1090,7 +1090,7 @@ public sealed class SettingsViewModel : ObservableObject, ILazyPage
 
     public bool IsUpdateBusy =>
         _updates.State is UpdateState.Checking or UpdateState.Downloading
-            or UpdateState.Verifying or UpdateState.Applying;
+            or UpdateState.Verifying or UpdateState.Installing;
 
     public bool HasUpdate => _updates.Latest is not null;
 
@@ -1135,7 +1135,7 @@ public sealed class SettingsViewModel : ObservableObject, ILazyPage
                 UpdateState.Downloading => string.Format(Localized("Str.Update.Downloading", "Downloading… {0}%"), (int)UpdatePercent),
                 UpdateState.Verifying => Localized("Str.Update.Verifying", "Checking the download…"),
                 UpdateState.Ready => string.Format(Localized("Str.Update.Ready", "Version {0} is ready to install."), _updates.Latest?.Version),
-                UpdateState.Applying => Localized("Str.Update.Installing", "Poodle will close and reopen…"),
+                UpdateState.Installing => Localized("Str.Update.Installing", "Poodle will close and reopen…"),
                 _ => string.Format(Localized("Str.Update.Current", "Poodle {0}"), CurrentVersion)
             };
         }

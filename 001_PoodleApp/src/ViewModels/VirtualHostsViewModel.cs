@@ -1037,7 +1037,7 @@ public sealed class VirtualHostsViewModel : ObservableObject, ILazyPage
             // The new host is not in Hosts yet, so it is appended to build the name list for one
             // shared certificate.
             var names = CertificateNames([..Hosts, host]);
-            var result = await _https.CoverAsync(names).ConfigureAwait(true);
+            var result = await _https.CoverAsync(names, false).ConfigureAwait(true);
             if (!result.Ok)
             {
                 host = host with { Https = false };

@@ -25,7 +25,7 @@ public partial class SettingsView : UserControl {
     void OnViewModelChanged(object sender, PropertyChangedEventArgs e) {
         // Only a section switch resets and fades the scroll area; other settings changes leave it
         // where it is.
-        if (e.PropertyName != nameof(Services.Settings.Section)) return;
+        if (e.PropertyName != nameof(ViewModels.SettingsViewModel.Section)) return;
         // Each section keeps its own scroll area, so what stays behind is the previous one's
         // position — land every section at its own top before it appears.
         SectionScroll.ScrollToTop();

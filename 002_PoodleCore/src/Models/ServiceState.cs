@@ -9,5 +9,7 @@ public enum ServiceState
     Starting,
     Running,
     Stopping,
-    Error
+    Error,
+    /// <summary>The process is alive but no longer answers on its port.</summary>
+    Degraded
 }

@@ -86,7 +86,7 @@ public sealed partial class FileZillaController : ServiceControllerBase
     {
         if (Generation == FileZillaGeneration.Unknown)
             return new ServiceFailure(Kind, "This does not look like a FileZilla Server executable.",
-                Remedy: "Poodle expects filezilla-server.exe (FileZilla Server 1.x) or \"FileZilla Server.exe\" (0.9.x).\r\n" +
+                LogExcerpt: "Poodle expects filezilla-server.exe (FileZilla Server 1.x) or \"FileZilla Server.exe\" (0.9.x).\r\n" +
                         $"Currently set to:\r\n{Definition.ExecutablePath}");
         try
         {
@@ -106,7 +106,7 @@ public sealed partial class FileZillaController : ServiceControllerBase
         catch (Exception ex)
         {
             PoodleLog.Warn("FileZilla configuration check failed: " + ex.Message);
-            return new ServiceFailure(Kind, "The FileZilla configuration could not be read.", Remedy: ex.Message);
+            return new ServiceFailure(Kind, "The FileZilla configuration could not be read.", LogExcerpt: ex.Message);
         }
     }
 
@@ -154,13 +154,13 @@ public sealed partial class FileZillaController : ServiceControllerBase
                 // Prefers stderr and falls back to stdout. A read failure leaves the message
                 // empty, and the config directory is reported instead.
                 try { var err = await stderr.ConfigureAwait(false); var e = await stdout.ConfigureAwait(false); error = string.IsNullOrWhiteSpace(err) ? e : err; } catch { }
-                return new ServiceFailure(Kind, "FileZilla did not create settings.xml.", Remedy: string.IsNullOrWhiteSpace(error) ? "Config directory: " + ConfigDirectory : error.Trim());
+                return new ServiceFailure(Kind, "FileZilla did not create settings.xml.", LogExcerpt: string.IsNullOrWhiteSpace(error) ? "Config directory: " + ConfigDirectory : error.Trim());
             }
 
             PoodleLog.Info("FileZilla: generated a fresh 1.x configuration in " + ConfigDirectory + ".");
             return null;
         }
-        catch (Exception ex) { return new ServiceFailure(Kind, "FileZilla could not initialise its configuration.", Remedy: ex.Message); }
+        catch (Exception ex) { return new ServiceFailure(Kind, "FileZilla could not initialise its configuration.", LogExcerpt: ex.Message); }
     }
 
     private ServiceFailure? EnsureConfiguration()

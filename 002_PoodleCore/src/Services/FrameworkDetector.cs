@@ -102,7 +102,7 @@ public static class FrameworkDetector
         // Python frameworks run on their own development server.
         if (File.Exists(Path.Combine(folder, "manage.py")))
             return new FrameworkInfo("django", "Django", folder,
-                "Apache cannot serve Django directly. Use 'python manage.py runserver'.", ApacheCanServe: false);
+                "Apache cannot serve Django directly. Use 'python manage.py runserver'.", ServedByApache: false);
 
         // Only app.py and main.py are read. FastAPI is tested first, so a file that names both
         // frameworks is reported as FastAPI.
@@ -161,7 +161,7 @@ public static class FrameworkDetector
         // A server framework is not served by Apache - it runs on its own port.
         if (dependencies.Contains("@nestjs/core"))
             return new FrameworkInfo("nestjs", "NestJS", folder,
-                ApacheCanServe: false, Note: "Run the NestJS server with npm run start:dev.");
+                ServedByApache: false, Note: "Run the NestJS server with npm run start:dev.");
 
         // Vue and React are checked only after NestJS and the meta-frameworks, so they catch plain
         // single-page apps only.
@@ -172,7 +172,7 @@ public static class FrameworkDetector
         // A server library with no front-end match means a project that runs its own port.
         if (dependencies.Contains("express") || dependencies.Contains("fastify") || dependencies.Contains("koa"))
             return new FrameworkInfo("node", "Node.js", folder,
-                ApacheCanServe: false, Note: "Apache cannot serve a Node server. Run it with 'npm start' and use its own port.");
+                ServedByApache: false, Note: "Apache cannot serve a Node server. Run it with 'npm start' and use its own port.");
 
         // A Node project with no known framework is still served when one of these folders holds
         // index.html.
@@ -185,7 +185,7 @@ public static class FrameworkDetector
 
         return new FrameworkInfo("node", "Node.js", folder,
             Note: "No browser entry page was found. Run the project's build/dev command first.",
-            ApacheCanServe: false);
+            ServedByApache: false);
     }
 
     /// <summary>A node framework: prefer its build output, say so when there isn't one yet.</summary>
@@ -228,10 +228,10 @@ public static class FrameworkDetector
             }
         }
 
-        // Nothing built: the project root is reported with ApacheCanServe false, so the source is
+        // Nothing built: the project root is reported with ServedByApache false, so the source is
         // never served.
         return new FrameworkInfo(key, name, folder, Note: $"{name} has not been built yet. Run 'npm run build', or use its own dev server.",
-            ApacheCanServe: false);
+            ServedByApache: false);
     }
 
     /// <summary>Dependency names from package.json, without assuming the file is well formed.</summary>

@@ -107,7 +107,7 @@ public sealed class HttpsAutomation
             }
 
             var pausedReason = PausedReason;
-            if (pausedReason != null) return new SslResult(true, "HTTPS is paused: " + pausedReason);
+            if (pausedReason != null) return new SslResult(true, "HTTPS is paused: " + pausedReason, []);
 
             bool changed;
             SslResult result;
@@ -116,7 +116,7 @@ public sealed class HttpsAutomation
                 // A sync the user asks for still runs with no hosts, so the certificate and wiring
                 // can be prepared ahead of time.
                 if (hosts.Count == 0 && !userInitiated)
-                    return new SslResult(true, "No Local Domains yet.");
+                    return new SslResult(true, "No Local Domains yet.", []);
 
                 result = await CoverAsync(CertificateNames(hosts), userInitiated, ct).ConfigureAwait(false);
                 // When the certificate fails, the hosts are left unmarked, so no https host points
@@ -167,7 +167,7 @@ public sealed class HttpsAutomation
 
         // Run as a standalone action on a user request, or when HTTPS is not paused.
         var result = await _ssl.EnableAsync(serverNames.ToList(), trust, ct,
-            standalone: userInitiated || PausedReason == null).ConfigureAwait(false);
+            wireApache: userInitiated || PausedReason == null).ConfigureAwait(false);
 
         if (trust)
         {

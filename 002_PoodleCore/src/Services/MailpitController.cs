@@ -211,24 +211,24 @@ public sealed class MailpitController : ServiceControllerBase
 
         if (IsMailHog)
             return new ServiceFailure(Kind, "MailHog is not installed.",
-                Hint: "Press Download next to MailHog in the mail card's list, " +
+                LogExcerpt: "Press Download next to MailHog in the mail card's list, " +
                       "then put MailHog.exe in the folder Poodle opens.");
 
         if (IsMailDev)
             return new ServiceFailure(Kind, "MailDev is not installed.",
-                Hint: "MailDev needs Node.js. Press Download next to MailDev in the " +
+                LogExcerpt: "MailDev needs Node.js. Press Download next to MailDev in the " +
                       "mail card's list (npm install -g maildev).");
 
         if (IsSmtp4Dev)
         {
             // smtp4dev is installed with winget from the three-dot menu.
             return new ServiceFailure(Kind, "smtp4dev is not installed.",
-                Hint: "Choose smtp4dev again from the three-dot menu and Poodle will install " +
+                LogExcerpt: "Choose smtp4dev again from the three-dot menu and Poodle will install " +
                       "it with winget.");
         }
 
         return new ServiceFailure(Kind, "Mailpit is not installed.",
-            Hint: "Mailpit is a single executable - there is nothing to install.\r\n\r\n" +
+            LogExcerpt: "Mailpit is a single executable - there is nothing to install.\r\n\r\n" +
                   "Download mailpit-windows-amd64.zip from\r\n" +
                   "  https://github.com/axllent/mailpit/releases/latest\r\n" +
                   "and put mailpit.exe in the mailpit folder beside Poodle, or point\r\n" +

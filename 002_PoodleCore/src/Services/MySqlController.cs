@@ -104,7 +104,7 @@ public sealed class MySqlController : ServiceControllerBase
         if (!IsPostgres) return null;
         if (!Definition.IsInstalled)
             return new ServiceFailure(Kind, "PostgreSQL is not installed.",
-                Hint: "Open the database card's list and press Download next to PostgreSQL.");
+                LogExcerpt: "Open the database card's list and press Download next to PostgreSQL.");
         if (File.Exists(Path.Combine(PostgresData, "PG_VERSION"))) return null;
 
         var initdb = Path.Combine(Path.GetDirectoryName(Definition.ExecutablePath)!, "initdb.exe");

@@ -134,7 +134,7 @@ public sealed class RedisController : ServiceControllerBase
     protected override Task<ServiceFailure?> ValidateAsync(CancellationToken ct)
     {
         if (Definition.IsInstalled) return Task.FromResult<ServiceFailure?>(null);
-        return Task.FromResult<ServiceFailure?>(new ServiceFailure(Kind, "Redis is not installed.", Detail:
+        return Task.FromResult<ServiceFailure?>(new ServiceFailure(Kind, "Redis is not installed.", LogExcerpt:
             "Press Download next to Redis in the card's list and Poodle fetches the Windows build by itself.\r\n" +
             "\r\n" +
             "Or download Redis-x.y.z-Windows-x64-msys2.zip from\r\n" +

@@ -120,7 +120,7 @@ public sealed class SiteFeed : IDisposable
                     .Select(async endpoint => (endpoint, result: await TryGetAllAbsoluteAsync<Notice>(endpoint, n => n.IsUsable, ct)
                         .ConfigureAwait(false))))
             .ConfigureAwait(false))
-            .Prepend((primaryEndpoint, primary))
+            .Prepend((endpoint: primaryEndpoint, result: primary))
             .ToArray();
 
         var withItems = statuses.FirstOrDefault(x => x.result.items.Count > 0);

@@ -98,7 +98,7 @@ public sealed partial class VirtualHostManager : IVirtualHostManager
             bool isPublicOnly = meta.GetValueOrDefault("public") == "1" || (known?.PublicOnly ?? false);
             // A public-only site never gets a hosts entry, whatever the stored record says.
             // Otherwise the stored choice holds, and a site with no stored record gets one.
-            parsed.Add(new VirtualHost(name, documentRoot, port, HostsEntry: !isPublicOnly && (known?.HostsEntry ?? true), Create: true)
+            parsed.Add(new VirtualHost(name, documentRoot, port, HostsEntry: !isPublicOnly && (known?.HostsEntry ?? true), Enabled: true)
             {
                 PublicOnly = isPublicOnly,
                 Https = meta.GetValueOrDefault("https") == "1" || (known?.Https ?? false),
