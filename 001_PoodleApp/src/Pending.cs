@@ -143,13 +143,6 @@ namespace Poodle.App.Views
         private void InitializeComponent() => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "Logs, Info, Tools, Notifications and Settings pages" (its .xaml).</summary>
-    public partial class SettingsView
-    {
-        private ScrollViewer SectionScroll => throw new NotImplementedException();
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Local domains" (its .xaml).</summary>
     public partial class SitesView
     {
@@ -164,12 +157,6 @@ namespace Poodle.App.Views
         private ScrollBar Scroll => throw new NotImplementedException();
         private TextBox SearchBox => throw new NotImplementedException();
         private Button NewTabButton => throw new NotImplementedException();
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Logs, Info, Tools, Notifications and Settings pages" (its .xaml).</summary>
-    public partial class ToolsView
-    {
         private void InitializeComponent() => throw new NotImplementedException();
     }
 

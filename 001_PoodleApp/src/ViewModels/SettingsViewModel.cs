@@ -112,8 +112,7 @@ public sealed class SettingsViewModel : ObservableObject, ILazyPage
                 S.AutoStartKindList.Contains(kind), (item, wanted) => SetAutoStart(item, wanted)))];
 
         OpenDataFolderCommand = new RelayCommand(() =>
-            ShellLauncher.OpenFolder(Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Poodle")));
+            ShellLauncher.OpenFolder(App.ResolveDataDirectory()));
 
         // Both HTTPS commands are disabled while a sync is running. IsHttpsBusy raises
         // CanExecuteChanged when the busy flag flips.
@@ -1004,8 +1003,8 @@ public sealed class SettingsViewModel : ObservableObject, ILazyPage
 
     public bool UseMica
     {
-        get => S.WindowTransparency;
-        set { S.WindowTransparency = value; Commit(); }
+        get => S.UseMica;
+        set { S.UseMica = value; Commit(); }
     }
 
     // --- Stack and ports ------------------------------------------------
