@@ -98,12 +98,6 @@ namespace Poodle.App.ViewModels
         public void Dispose() => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "PHP versions".</summary>
-    public sealed class PhpViewModel : ObservableObject
-    {
-        public PhpViewModel() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Databases, Projects and Frameworks pages".</summary>
     public sealed class ProjectsViewModel : ObservableObject
     {
@@ -123,12 +117,6 @@ namespace Poodle.App.Views
     public sealed class MainWindow : Window
     {
         public MainWindow() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "PHP versions" (its .xaml).</summary>
-    public partial class PhpView
-    {
-        private void InitializeComponent() => throw new NotImplementedException();
     }
 
     /// <summary>Pending: "Databases, Projects and Frameworks pages" (its .xaml).</summary>

@@ -182,24 +182,6 @@ namespace Poodle.Core.Services
         public ValueTask DisposeAsync() => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "PHP versions".</summary>
-    public sealed class PhpManager : IPhpManager
-    {
-        public PhpVersion? Active => throw new NotImplementedException();
-        public IReadOnlyList<PhpVersion> Versions => throw new NotImplementedException();
-        public event EventHandler? VersionsChanged { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public Task<IReadOnlyList<PhpVersion>> DiscoverAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public Task<IReadOnlyList<string>> EnsureConfiguredAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public Task<bool> SwitchAsync(PhpVersion version, CancellationToken ct = default) => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "PHP versions".</summary>
-    public static partial class PhpRuntimes
-    {
-        public static (string Root, int Port)? WorkerFor(PoodleSettings settings, string? version) => throw new NotImplementedException();
-        public static string? Find(PoodleSettings settings, string branch, bool wantCgi) => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Local domains".</summary>
     public sealed class CommandRunner
     {

@@ -183,6 +183,74 @@ public static class PhpIniWriter
         return string.Join("\r\n", output);
     }
 
+    /// <summary>
+    /// The extensions a php.ini names, for the PHP page: one entry per extension, on when any of
+    /// its lines is active. Commented lines count only as ";extension=x"; the indented
+    /// "; extension=modulename" examples in the stock file are prose, not extensions.
+    /// </summary>
+    public static IReadOnlyList<PhpExtension> ReadExtensions(string iniPath)
+    {
+        if (!File.Exists(iniPath)) return [];
+        var found = new Dictionary<string, PhpExtension>(StringComparer.OrdinalIgnoreCase);
+        var lines = File.ReadAllText(iniPath).Replace("\r\n", "\n").Split('\n');
+        for (var i = 0; i < lines.Length; i++)
+        {
+            var (name, active) = ExtensionLine(lines[i]);
+            if (name is null) continue;
+            if (!found.TryGetValue(name, out var known) || (active && !known.Enabled))
+                found[name] = new PhpExtension(name, active, i + 1);
+        }
+        return found.Values.OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase).ToArray();
+    }
+
+    /// <summary>
+    /// Turns one extension on or off in php.ini; returns whether the file changed. Off comments
+    /// out every line of it with <see cref="UserOffMarker"/>, so <see cref="Ensure"/> leaves it
+    /// off; on re-activates its first line, or appends one when the file never named it.
+    /// </summary>
+    public static bool SetExtension(string iniPath, string name, bool enabled)
+    {
+        var lines = File.ReadAllText(iniPath).Replace("\r\n", "\n").Split('\n').ToList();
+        var mine = Enumerable.Range(0, lines.Count)
+            .Select(i => (Index: i, Line: ExtensionLine(lines[i])))
+            .Where(l => string.Equals(l.Line.Name, name, StringComparison.OrdinalIgnoreCase))
+            .ToArray();
+        var changed = false;
+        if (enabled)
+        {
+            if (mine.Any(l => l.Line.Active)) return false;
+            if (mine.Length == 0)
+                lines.Add($"extension={name}");
+            else
+                lines[mine[0].Index] = lines[mine[0].Index].TrimStart().TrimStart(';')
+                    .Replace(UserOffMarker, string.Empty, StringComparison.Ordinal).TrimEnd();
+            changed = true;
+        }
+        else
+        {
+            foreach (var (index, _) in mine.Where(l => !lines[l.Index].Contains(UserOffMarker, StringComparison.Ordinal)))
+            {
+                var trimmed = lines[index].TrimStart();
+                lines[index] = (trimmed.StartsWith(';') ? trimmed : ";" + trimmed) + " " + UserOffMarker;
+                changed = true;
+            }
+        }
+        if (!changed) return false;
+        BackupOnce(iniPath);
+        File.WriteAllText(iniPath, string.Join("\r\n", lines), new System.Text.UTF8Encoding(false));
+        return true;
+    }
+
+    /// <summary>The extension a php.ini line names and whether the line is active.</summary>
+    private static (string? Name, bool Active) ExtensionLine(string raw)
+    {
+        var trimmed = raw.TrimStart();
+        var name = ExtensionName(trimmed.TrimStart(';'));
+        return name is not null && name.All(c => char.IsAsciiLetterOrDigit(c) || c == '_')
+            ? (name, !trimmed.StartsWith(';'))
+            : (null, false);
+    }
+
     /// <summary>The extension an extension= line declares ("zip" for "extension=php_zip.dll"), or null.</summary>
     private static string? ExtensionName(string line)
     {
@@ -277,7 +345,7 @@ public static class PhpIniWriter
     /// ("8.4.21-nts-Win32-vs17-x64"). Null when it is not embedded, and a
     /// dll that says nothing is trusted rather than hidden.
     /// </summary>
-    private static string? FileMajorMinor(string path)
+    internal static string? FileMajorMinor(string path)
     {
         try
         {
