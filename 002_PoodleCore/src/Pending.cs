@@ -28,17 +28,6 @@ namespace Poodle.Core.Native
     }
 }
 
-namespace Poodle.Core.Data
-{
-    /// <summary>Pending: "Settings and the data store".</summary>
-    public sealed class PoodleDatabase : IAsyncDisposable
-    {
-        public PoodleDatabase(string path) => throw new NotImplementedException();
-        public Task InitializeAsync() => throw new NotImplementedException();
-        public ValueTask DisposeAsync() => throw new NotImplementedException();
-    }
-}
-
 namespace Poodle.Core.Models
 {
     /// <summary>Pending: "The main window".</summary>
@@ -167,18 +156,6 @@ namespace Poodle.Core.Services
         public Task StartAsync(CancellationToken ct = default) => throw new NotImplementedException();
         public void SetCountersEnabled(bool enabled) => throw new NotImplementedException();
         public void SetInterval(TimeSpan interval) => throw new NotImplementedException();
-        public ValueTask DisposeAsync() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Settings and the data store".</summary>
-    public sealed class SettingsStore : ISettingsStore, IAsyncDisposable
-    {
-        public PoodleSettings Current => throw new NotImplementedException();
-        public event EventHandler<PoodleSettings>? Changed { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public Task LoadAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public void Save() => throw new NotImplementedException();
-        public void SaveNow() => throw new NotImplementedException();
-        public Task FlushAsync(CancellationToken ct = default) => throw new NotImplementedException();
         public ValueTask DisposeAsync() => throw new NotImplementedException();
     }
 
