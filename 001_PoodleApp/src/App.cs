@@ -391,7 +391,7 @@ public partial class App : Application
                 return paths;
             });
         });
-        services.AddSingleton<UpdateService>();
+        services.AddSingleton(sp => new UpdateService(sp.GetRequiredService<ISettingsStore>(), dataDirectory));
         services.AddSingleton<IUpdateService>(sp => sp.GetRequiredService<UpdateService>());
         services.AddSingleton(sp => new InstallTelemetryService(sp.GetRequiredService<ISettingsStore>(), dataDirectory));
         services.AddSingleton<CommandRunner>();

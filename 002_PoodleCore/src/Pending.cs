@@ -243,31 +243,4 @@ namespace Poodle.Core.Services
         public bool HasBackup(string hostname) => throw new NotImplementedException();
         public string? BackupSummary(string hostname) => throw new NotImplementedException();
     }
-
-    /// <summary>Pending: "Updates and install reporting".</summary>
-    public sealed class UpdateService : IUpdateService
-    {
-        public string CurrentVersion => throw new NotImplementedException();
-        public UpdateState State => throw new NotImplementedException();
-        public UpdateManifest? Latest => throw new NotImplementedException();
-        public string? DownloadedFile => throw new NotImplementedException();
-        public string FeedUrl => throw new NotImplementedException();
-        public bool IsConfigured => throw new NotImplementedException();
-        public event EventHandler<UpdateProgress>? Progress { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public Task<UpdateCheckResult> CheckAsync(bool force = false, CancellationToken ct = default) => throw new NotImplementedException();
-        public Task<bool> DownloadAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public Task<bool> ApplyAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public void Skip(string version) => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Updates and install reporting".</summary>
-    public sealed class InstallTelemetryService
-    {
-        public InstallTelemetryService(ISettingsStore settings, string dataDirectory) => throw new NotImplementedException();
-        public string DisplayUid => throw new NotImplementedException();
-        public event EventHandler? IdentityChanged { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public Task InitializeAsync(string appVersion, bool force = false) => throw new NotImplementedException();
-        public void StartPresence(string appVersion) => throw new NotImplementedException();
-        public void StopPresence() => throw new NotImplementedException();
-    }
 }
