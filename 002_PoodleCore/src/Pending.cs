@@ -28,17 +28,6 @@ namespace Poodle.Core.Native
     }
 }
 
-namespace Poodle.Core.Data
-{
-    /// <summary>Pending: "Settings and the data store".</summary>
-    public sealed class PoodleDatabase : IAsyncDisposable
-    {
-        public PoodleDatabase(string path) => throw new NotImplementedException();
-        public Task InitializeAsync() => throw new NotImplementedException();
-        public ValueTask DisposeAsync() => throw new NotImplementedException();
-    }
-}
-
 namespace Poodle.Core.Models
 {
     /// <summary>Pending: "The main window".</summary>
@@ -170,18 +159,6 @@ namespace Poodle.Core.Services
         public ValueTask DisposeAsync() => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "Settings and the data store".</summary>
-    public sealed class SettingsStore : ISettingsStore, IAsyncDisposable
-    {
-        public PoodleSettings Current => throw new NotImplementedException();
-        public event EventHandler<PoodleSettings>? Changed { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public Task LoadAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public void Save() => throw new NotImplementedException();
-        public void SaveNow() => throw new NotImplementedException();
-        public Task FlushAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public ValueTask DisposeAsync() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Local domains".</summary>
     public sealed class CommandRunner
     {
@@ -247,32 +224,5 @@ namespace Poodle.Core.Services
         public Task<DnsResult> RestoreAsync(DnsZone zone, string hostname, CancellationToken ct = default) => throw new NotImplementedException();
         public bool HasBackup(string hostname) => throw new NotImplementedException();
         public string? BackupSummary(string hostname) => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Updates and install reporting".</summary>
-    public sealed class UpdateService : IUpdateService
-    {
-        public string CurrentVersion => throw new NotImplementedException();
-        public UpdateState State => throw new NotImplementedException();
-        public UpdateManifest? Latest => throw new NotImplementedException();
-        public string? DownloadedFile => throw new NotImplementedException();
-        public string FeedUrl => throw new NotImplementedException();
-        public bool IsConfigured => throw new NotImplementedException();
-        public event EventHandler<UpdateProgress>? Progress { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public Task<UpdateCheckResult> CheckAsync(bool force = false, CancellationToken ct = default) => throw new NotImplementedException();
-        public Task<bool> DownloadAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public Task<bool> ApplyAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public void Skip(string version) => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Updates and install reporting".</summary>
-    public sealed class InstallTelemetryService
-    {
-        public InstallTelemetryService(ISettingsStore settings, string dataDirectory) => throw new NotImplementedException();
-        public string DisplayUid => throw new NotImplementedException();
-        public event EventHandler? IdentityChanged { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public Task InitializeAsync(string appVersion, bool force = false) => throw new NotImplementedException();
-        public void StartPresence(string appVersion) => throw new NotImplementedException();
-        public void StopPresence() => throw new NotImplementedException();
     }
 }
