@@ -157,16 +157,6 @@ namespace Poodle.App.Views
         private void InitializeComponent() => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "The built-in terminal" (its .xaml).</summary>
-    public partial class TerminalView
-    {
-        private TerminalControl Term => throw new NotImplementedException();
-        private ScrollBar Scroll => throw new NotImplementedException();
-        private TextBox SearchBox => throw new NotImplementedException();
-        private Button NewTabButton => throw new NotImplementedException();
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Logs, Info, Tools, Notifications and Settings pages" (its .xaml).</summary>
     public partial class ToolsView
     {

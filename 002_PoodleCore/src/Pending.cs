@@ -4,7 +4,6 @@ using System.Diagnostics;
 using Poodle.Core.Abstractions;
 using Poodle.Core.Models;
 using Poodle.Core.Native;
-using Poodle.Core.Terminal;
 
 namespace Poodle.Core.Native
 {
@@ -59,39 +58,6 @@ namespace Poodle.Core.Models
         public static AccentOption Resolve(string? key) => throw new NotImplementedException();
         public static bool IsCustom(string? key) => throw new NotImplementedException();
         public static string? NormalizeHex(string? value) => throw new NotImplementedException();
-    }
-}
-
-namespace Poodle.Core.Terminal
-{
-    /// <summary>Pending: "The built-in terminal".</summary>
-    public static class ShellCatalog
-    {
-        public static IReadOnlyList<ShellInfo> Find() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "The built-in terminal".</summary>
-    public static class PseudoConsole
-    {
-        public static bool IsSupported => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "The built-in terminal".</summary>
-    public sealed class TerminalSession : IDisposable
-    {
-        public TerminalSession(ShellInfo shell, string folder, int cols, int rows, int scrollback) => throw new NotImplementedException();
-        public ShellInfo Shell => throw new NotImplementedException();
-        public VtScreen Screen => throw new NotImplementedException();
-        public string CurrentFolder => throw new NotImplementedException();
-        public bool IsRunning => throw new NotImplementedException();
-        public int? ExitCode => throw new NotImplementedException();
-        public event Action? Updated { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public event Action<int>? Exited { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public void Start(IReadOnlyDictionary<string, string> environment, JobObject job) => throw new NotImplementedException();
-        public void Write(string text) => throw new NotImplementedException();
-        public void Paste(string text) => throw new NotImplementedException();
-        public void Resize(int cols, int rows) => throw new NotImplementedException();
-        public void Dispose() => throw new NotImplementedException();
     }
 }
 

@@ -1110,9 +1110,9 @@ public sealed class VtScreen
             {
                 for (var i = 0; i < drop; i++)
                 {
-                    // The scrollback limit check is skipped here, so pushes beyond the cap go into
-                    // the ring. The returned line is not used.
-                    PushScrollback(_main[0]);
+                    // Dropped rows are kept only when there is a scrollback; past the cap they go
+                    // into the ring. The returned line is not used.
+                    if (_scrollbackLimit > 0) PushScrollback(_main[0]);
                     for (var y = 0; y < Rows - 1; y++) _main[y] = _main[y + 1];
                     _main[Rows - 1] = new TermLine(Cols);
                 }
