@@ -103,18 +103,6 @@ namespace Poodle.App.ViewModels
     {
         public PhpViewModel() => throw new NotImplementedException();
     }
-
-    /// <summary>Pending: "Databases, Projects and Frameworks pages".</summary>
-    public sealed class ProjectsViewModel : ObservableObject
-    {
-        public ProjectsViewModel() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Databases, Projects and Frameworks pages".</summary>
-    public sealed class FrameworksViewModel : ObservableObject
-    {
-        public FrameworksViewModel() => throw new NotImplementedException();
-    }
 }
 
 namespace Poodle.App.Views
@@ -127,12 +115,6 @@ namespace Poodle.App.Views
 
     /// <summary>Pending: "PHP versions" (its .xaml).</summary>
     public partial class PhpView
-    {
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Databases, Projects and Frameworks pages" (its .xaml).</summary>
-    public partial class ProjectsView
     {
         private void InitializeComponent() => throw new NotImplementedException();
     }

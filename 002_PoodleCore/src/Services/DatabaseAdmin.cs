@@ -153,6 +153,11 @@ public sealed partial class DatabaseAdmin
               + $"GRANT ALL PRIVILEGES ON `{database}`.* TO '{user}'@'127.0.0.1'; "
               + "FLUSH PRIVILEGES;";
         var (ok, _, error) = await QueryAsync(sql, null, ct).ConfigureAwait(false);
+        // PostgreSQL's database grant does not reach the tables already in it, such as a restored
+        // dump's, so those are granted from inside the database.
+        if (ok && IsPostgres)
+            (ok, _, error) = await QueryAsync($"GRANT ALL ON ALL TABLES IN SCHEMA public TO \"{user}\"; "
+                + $"GRANT ALL ON ALL SEQUENCES IN SCHEMA public TO \"{user}\";", database, ct).ConfigureAwait(false);
         return ok ? DatabaseResult.Success(user + " can now use " + database + ".")
                   : DatabaseResult.Failure(error ?? user + " could not be created.");
     }

@@ -17,7 +17,7 @@ public sealed class ProjectScanner(ISettingsStore settings) : IProjectScanner
     {
         var cfg = settings.Current;
         var port = cfg.ApachePort;
-        foreach (var root in cfg.ProjectRootList)
+        foreach (var root in Roots(cfg))
         {
             // Missing roots and roots that deny listing are skipped silently, so one bad root
             // never stops the scan.
@@ -44,6 +44,14 @@ public sealed class ProjectScanner(ISettingsStore settings) : IProjectScanner
             }
         }
     }
+
+    /// <summary>
+    /// The folders projects live in: the project roots, or the stack's own htdocs when none is set,
+    /// as for the default site. New projects go in the first.
+    /// </summary>
+    public static IReadOnlyList<string> Roots(PoodleSettings cfg) => cfg.ProjectRootList.Count > 0
+        ? cfg.ProjectRootList
+        : [Path.Combine(string.IsNullOrWhiteSpace(cfg.StackRoot) ? PoodlePaths.Root : cfg.StackRoot, "htdocs")];
 
     private static ProjectInfo? Identify(string dir, int apachePort)
     {
@@ -74,7 +82,10 @@ public sealed class ProjectScanner(ISettingsStore settings) : IProjectScanner
             if (docRel.Length > 0)
                 baseUrl += "/" + string.Join("/", docRel.Split('/').Select(Uri.EscapeDataString));
 
-            return new ProjectInfo(name, dir, type, baseUrl, ReadLaravelVersion(dir))
+            // Framework is the framework's name; a Laravel version read from composer.json is
+            // added to it, e.g. "Laravel 10.0".
+            return new ProjectInfo(name, dir, type, baseUrl,
+                ReadLaravelVersion(dir) is { } version ? fw.DisplayName + " " + version : fw.DisplayName)
             {
                 FrameworkKey = fw.Key,
             };

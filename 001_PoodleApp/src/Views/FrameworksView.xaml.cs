@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace Poodle.App.Views;
+
+public partial class FrameworksView : UserControl {
+    /// <summary>
+    /// The page has no code-behind; everything it shows comes from its markup and data context.
+    /// </summary>
+    public FrameworksView() {
+        InitializeComponent();
+    }
+}
