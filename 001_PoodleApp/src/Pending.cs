@@ -97,18 +97,6 @@ namespace Poodle.App.ViewModels
         public void Tick() => throw new NotImplementedException();
         public void Dispose() => throw new NotImplementedException();
     }
-
-    /// <summary>Pending: "Databases, Projects and Frameworks pages".</summary>
-    public sealed class ProjectsViewModel : ObservableObject
-    {
-        public ProjectsViewModel() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Databases, Projects and Frameworks pages".</summary>
-    public sealed class FrameworksViewModel : ObservableObject
-    {
-        public FrameworksViewModel() => throw new NotImplementedException();
-    }
 }
 
 namespace Poodle.App.Views
@@ -117,12 +105,6 @@ namespace Poodle.App.Views
     public sealed class MainWindow : Window
     {
         public MainWindow() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Databases, Projects and Frameworks pages" (its .xaml).</summary>
-    public partial class ProjectsView
-    {
-        private void InitializeComponent() => throw new NotImplementedException();
     }
 
     /// <summary>Pending: "Public server" (its .xaml).</summary>
