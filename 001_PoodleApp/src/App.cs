@@ -345,7 +345,7 @@ public partial class App : Application
             var controllers = new List<IServiceController>
             {
                 new ApacheController(defs[0], scanner, monitor, job, store, elevator, sp.GetRequiredService<IVirtualHostManager>()),
-                new MySqlController(defs[1], scanner, monitor, job, elevator),
+                new MySqlController(defs[1], scanner, monitor, job, store, elevator),
                 new FileZillaController(defs[2], scanner, monitor, job, store, elevator),
                 new TomcatController(defs[3], scanner, monitor, job, store, elevator),
                 new MailpitController(defs[4], scanner, monitor, job, store, elevator),

@@ -35,12 +35,6 @@ namespace Poodle.App.Services
         public static (string? Link, string? Notification) ParseArguments(string arguments) => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "Services start and stop".</summary>
-    public sealed class PortChangeNotifier
-    {
-        public void Start() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "The main window".</summary>
     public static class ShellLauncher
     {

@@ -12,9 +12,9 @@ public interface IServiceController
     ServiceDefinition Definition { get; }
     ServiceSnapshot Current { get; }
     event EventHandler<ServiceSnapshot> Changed;
-    Task<ServiceFailure> StartAsync(CancellationToken ct = default);
-    Task<ServiceFailure> StopAsync(CancellationToken ct = default);
-    Task<ServiceFailure> RestartAsync(CancellationToken ct = default);
+    Task<ServiceFailure?> StartAsync(CancellationToken ct = default);
+    Task<ServiceFailure?> StopAsync(CancellationToken ct = default);
+    Task<ServiceFailure?> RestartAsync(CancellationToken ct = default);
     Task RefreshAsync(CancellationToken ct = default);
     /// <summary>
     /// Replaces the definition the controller works from.

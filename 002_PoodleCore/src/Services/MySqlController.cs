@@ -20,8 +20,9 @@ namespace Poodle.Core.Services;
 public sealed class MySqlController : ServiceControllerBase
 {
     public MySqlController(ServiceDefinition definition, IPortScanner ports,
-        IProcessMonitor monitor, JobObject job, IElevator? elevator = null)
-        : base(definition, ports, monitor, job, elevator) { }
+        IProcessMonitor monitor, JobObject job, ISettingsStore? settings = null,
+        IElevator? elevator = null)
+        : base(definition, ports, monitor, job, elevator) => UseSettings(settings);
 
     protected override bool ApplyPort(PoodleSettings settings, int port)
     {

@@ -71,7 +71,12 @@ public sealed class ServiceOrchestrator
     public ServiceOrchestrator(IEnumerable<IServiceController> services)
     {
         _services = services.ToArray();
+        foreach (var controller in _services.OfType<ServiceControllerBase>())
+            controller.PortMoved += (sender, e) => PortMoved?.Invoke(sender, e);
     }
+
+    /// <summary>Raised when a start moved a service off a port that someone else held.</summary>
+    public event EventHandler<PortMovedEventArgs>? PortMoved;
 
     public IReadOnlyList<IServiceController> Services => _services;
 
