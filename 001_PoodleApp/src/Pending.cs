@@ -64,18 +64,6 @@ namespace Poodle.App.Services
         public static void Sync(bool enabled) => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "Local domains".</summary>
-    public static class TerminalRouter
-    {
-        public static Action<string>? Handler { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public static void Open(string? folder) => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Local domains".</summary>
-    public static class QrImage
-    {
-        public static ImageSource Create(string text, int scale) => throw new NotImplementedException();
-    }
 }
 
 namespace Poodle.App.ViewModels
@@ -150,13 +138,6 @@ namespace Poodle.App.Views
         private void InitializeComponent() => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "Local domains" (its .xaml).</summary>
-    public partial class SitesView
-    {
-        private ContentControl TabHost => throw new NotImplementedException();
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "The built-in terminal" (its .xaml).</summary>
     public partial class TerminalView
     {
@@ -169,12 +150,6 @@ namespace Poodle.App.Views
 
     /// <summary>Pending: "Logs, Info, Tools, Notifications and Settings pages" (its .xaml).</summary>
     public partial class ToolsView
-    {
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Local domains" (its .xaml).</summary>
-    public partial class VirtualHostsView
     {
         private void InitializeComponent() => throw new NotImplementedException();
     }

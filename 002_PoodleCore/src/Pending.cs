@@ -200,22 +200,6 @@ namespace Poodle.Core.Services
         public static string? Find(PoodleSettings settings, string branch, bool wantCgi) => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "Local domains".</summary>
-    public sealed class CommandRunner
-    {
-        public int? LastExitCode => throw new NotImplementedException();
-        public IAsyncEnumerable<CommandOutputLine> RunAsync(string command, string? workingDirectory, IReadOnlyDictionary<string, string>? environment, CancellationToken ct = default) => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Local domains".</summary>
-    public static class SiteBooster
-    {
-        public static IReadOnlyList<BoostItem> Inspect(PhpVersion? php, VirtualHost host) => throw new NotImplementedException();
-        public static Task<double?> MeasureAsync(string origin, string serverName) => throw new NotImplementedException();
-        public static bool ApplyPhp(PhpVersion php, IReadOnlyList<BoostItem> items, List<string> applied) => throw new NotImplementedException();
-        public static Task<(bool Ok, string Output)> LaravelCacheAsync(PhpVersion php, string project, bool clear = false) => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Public server".</summary>
     public static class PublicShield
     {

@@ -206,7 +206,7 @@ public static class PhpIniWriter
     }
 
     /// <summary>The directive an ini line sets, or null for anything else.</summary>
-    private static string? DirectiveName(string line)
+    internal static string? DirectiveName(string line)
     {
         var cut = line.IndexOf('=');
         // Zero excludes lines that start with '=', which have no name.
@@ -298,7 +298,7 @@ public static class PhpIniWriter
             .Select(name => Path.Combine(directory, name))
             .FirstOrDefault(File.Exists);
 
-    private static void BackupOnce(string path)
+    internal static void BackupOnce(string path)
     {
         var backup = path + ".poodle.bak";
         if (File.Exists(backup)) return;

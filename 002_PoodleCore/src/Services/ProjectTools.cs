@@ -250,7 +250,7 @@ public sealed class ProjectTools
         return why is null ? result : result with { Output = why + "\r\n\r\n" + result.Output };
     }
 
-    private static async Task<ToolResult> RunAsync(PhpVersion php, string workingDirectory, string arguments,
+    internal static async Task<ToolResult> RunAsync(PhpVersion php, string workingDirectory, string arguments,
         IReadOnlyDictionary<string, string>? environment, TimeSpan timeout, CancellationToken ct)
     {
         try

@@ -466,7 +466,8 @@ public sealed partial class SslManager
         // does not reject a certificate issued seconds ago.
         var ca = request.CreateSelfSigned(
             DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
-        ca.FriendlyName = CaFriendlyName;
+        // Only the Windows store keeps a friendly name; other systems refuse to set one.
+        if (OperatingSystem.IsWindows()) ca.FriendlyName = CaFriendlyName;
 
         WriteCertificateFile(CaCertPath, ca.ExportCertificatePem());
         WriteCertificateFile(CaKeyPath, caKey.ExportPkcs8PrivateKeyPem());

@@ -358,6 +358,8 @@ public sealed partial class VirtualHostManager : IVirtualHostManager
 
     private async Task WriteHostsFileAsync(IReadOnlyList<VirtualHost> hosts, CancellationToken ct)
     {
+        // The hosts file and the cmd.exe copy below are Windows'; elsewhere there is none to keep.
+        if (!OperatingSystem.IsWindows()) return;
         string text = File.Exists(HostsFile) ? await File.ReadAllTextAsync(HostsFile, ct).ConfigureAwait(false) : string.Empty;
         var block = new StringBuilder();
         block.AppendLine(HostsBegin);
