@@ -63,7 +63,6 @@ namespace Poodle.App.Services
     {
         public static void Sync(bool enabled) => throw new NotImplementedException();
     }
-
 }
 
 namespace Poodle.App.ViewModels
