@@ -85,12 +85,6 @@ namespace Poodle.App.ViewModels
         public void Dispose() => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "PHP versions".</summary>
-    public sealed class PhpViewModel : ObservableObject
-    {
-        public PhpViewModel() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Databases, Projects and Frameworks pages".</summary>
     public sealed class ProjectsViewModel : ObservableObject
     {
@@ -112,12 +106,6 @@ namespace Poodle.App.Views
         public MainWindow() => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "PHP versions" (its .xaml).</summary>
-    public partial class PhpView
-    {
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Databases, Projects and Frameworks pages" (its .xaml).</summary>
     public partial class ProjectsView
     {
@@ -126,29 +114,6 @@ namespace Poodle.App.Views
 
     /// <summary>Pending: "Public server" (its .xaml).</summary>
     public partial class PublicServerView
-    {
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Logs, Info, Tools, Notifications and Settings pages" (its .xaml).</summary>
-    public partial class SettingsView
-    {
-        private ScrollViewer SectionScroll => throw new NotImplementedException();
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "The built-in terminal" (its .xaml).</summary>
-    public partial class TerminalView
-    {
-        private TerminalControl Term => throw new NotImplementedException();
-        private ScrollBar Scroll => throw new NotImplementedException();
-        private TextBox SearchBox => throw new NotImplementedException();
-        private Button NewTabButton => throw new NotImplementedException();
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Logs, Info, Tools, Notifications and Settings pages" (its .xaml).</summary>
-    public partial class ToolsView
     {
         private void InitializeComponent() => throw new NotImplementedException();
     }

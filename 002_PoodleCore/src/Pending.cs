@@ -4,7 +4,6 @@ using System.Diagnostics;
 using Poodle.Core.Abstractions;
 using Poodle.Core.Models;
 using Poodle.Core.Native;
-using Poodle.Core.Terminal;
 
 namespace Poodle.Core.Native
 {
@@ -28,17 +27,6 @@ namespace Poodle.Core.Native
     }
 }
 
-namespace Poodle.Core.Data
-{
-    /// <summary>Pending: "Settings and the data store".</summary>
-    public sealed class PoodleDatabase : IAsyncDisposable
-    {
-        public PoodleDatabase(string path) => throw new NotImplementedException();
-        public Task InitializeAsync() => throw new NotImplementedException();
-        public ValueTask DisposeAsync() => throw new NotImplementedException();
-    }
-}
-
 namespace Poodle.Core.Models
 {
     /// <summary>Pending: "The main window".</summary>
@@ -59,39 +47,6 @@ namespace Poodle.Core.Models
         public static AccentOption Resolve(string? key) => throw new NotImplementedException();
         public static bool IsCustom(string? key) => throw new NotImplementedException();
         public static string? NormalizeHex(string? value) => throw new NotImplementedException();
-    }
-}
-
-namespace Poodle.Core.Terminal
-{
-    /// <summary>Pending: "The built-in terminal".</summary>
-    public static class ShellCatalog
-    {
-        public static IReadOnlyList<ShellInfo> Find() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "The built-in terminal".</summary>
-    public static class PseudoConsole
-    {
-        public static bool IsSupported => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "The built-in terminal".</summary>
-    public sealed class TerminalSession : IDisposable
-    {
-        public TerminalSession(ShellInfo shell, string folder, int cols, int rows, int scrollback) => throw new NotImplementedException();
-        public ShellInfo Shell => throw new NotImplementedException();
-        public VtScreen Screen => throw new NotImplementedException();
-        public string CurrentFolder => throw new NotImplementedException();
-        public bool IsRunning => throw new NotImplementedException();
-        public int? ExitCode => throw new NotImplementedException();
-        public event Action? Updated { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public event Action<int>? Exited { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public void Start(IReadOnlyDictionary<string, string> environment, JobObject job) => throw new NotImplementedException();
-        public void Write(string text) => throw new NotImplementedException();
-        public void Paste(string text) => throw new NotImplementedException();
-        public void Resize(int cols, int rows) => throw new NotImplementedException();
-        public void Dispose() => throw new NotImplementedException();
     }
 }
 
@@ -170,36 +125,6 @@ namespace Poodle.Core.Services
         public ValueTask DisposeAsync() => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "Settings and the data store".</summary>
-    public sealed class SettingsStore : ISettingsStore, IAsyncDisposable
-    {
-        public PoodleSettings Current => throw new NotImplementedException();
-        public event EventHandler<PoodleSettings>? Changed { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public Task LoadAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public void Save() => throw new NotImplementedException();
-        public void SaveNow() => throw new NotImplementedException();
-        public Task FlushAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public ValueTask DisposeAsync() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "PHP versions".</summary>
-    public sealed class PhpManager : IPhpManager
-    {
-        public PhpVersion? Active => throw new NotImplementedException();
-        public IReadOnlyList<PhpVersion> Versions => throw new NotImplementedException();
-        public event EventHandler? VersionsChanged { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public Task<IReadOnlyList<PhpVersion>> DiscoverAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public Task<IReadOnlyList<string>> EnsureConfiguredAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public Task<bool> SwitchAsync(PhpVersion version, CancellationToken ct = default) => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "PHP versions".</summary>
-    public static partial class PhpRuntimes
-    {
-        public static (string Root, int Port)? WorkerFor(PoodleSettings settings, string? version) => throw new NotImplementedException();
-        public static string? Find(PoodleSettings settings, string branch, bool wantCgi) => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Public server".</summary>
     public static class PublicShield
     {
@@ -249,32 +174,5 @@ namespace Poodle.Core.Services
         public Task<DnsResult> RestoreAsync(DnsZone zone, string hostname, CancellationToken ct = default) => throw new NotImplementedException();
         public bool HasBackup(string hostname) => throw new NotImplementedException();
         public string? BackupSummary(string hostname) => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Updates and install reporting".</summary>
-    public sealed class UpdateService : IUpdateService
-    {
-        public string CurrentVersion => throw new NotImplementedException();
-        public UpdateState State => throw new NotImplementedException();
-        public UpdateManifest? Latest => throw new NotImplementedException();
-        public string? DownloadedFile => throw new NotImplementedException();
-        public string FeedUrl => throw new NotImplementedException();
-        public bool IsConfigured => throw new NotImplementedException();
-        public event EventHandler<UpdateProgress>? Progress { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public Task<UpdateCheckResult> CheckAsync(bool force = false, CancellationToken ct = default) => throw new NotImplementedException();
-        public Task<bool> DownloadAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public Task<bool> ApplyAsync(CancellationToken ct = default) => throw new NotImplementedException();
-        public void Skip(string version) => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Updates and install reporting".</summary>
-    public sealed class InstallTelemetryService
-    {
-        public InstallTelemetryService(ISettingsStore settings, string dataDirectory) => throw new NotImplementedException();
-        public string DisplayUid => throw new NotImplementedException();
-        public event EventHandler? IdentityChanged { add => throw new NotImplementedException(); remove => throw new NotImplementedException(); }
-        public Task InitializeAsync(string appVersion, bool force = false) => throw new NotImplementedException();
-        public void StartPresence(string appVersion) => throw new NotImplementedException();
-        public void StopPresence() => throw new NotImplementedException();
     }
 }

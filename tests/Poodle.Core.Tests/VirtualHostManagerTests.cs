@@ -20,7 +20,7 @@ public sealed class VirtualHostManagerTests : IDisposable
             throw new InvalidOperationException("A host without a hosts-file entry asked for elevation.");
     }
 
-    [Fact(Skip = "Writing a host needs PhpRuntimes.WorkerFor, still pending for issue 5 (PHP versions).")]
+    [Fact]
     public async Task AddsReadsUpdatesAndRemovesHostLeavingTheRestOfTheFile()
     {
         var apache = Path.Combine(_root, "apache");
