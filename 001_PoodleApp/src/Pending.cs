@@ -57,19 +57,6 @@ namespace Poodle.App.Services
     {
         public static void Sync(bool enabled) => throw new NotImplementedException();
     }
-
-    /// <summary>Pending: "Local domains".</summary>
-    public static class TerminalRouter
-    {
-        public static Action<string>? Handler { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public static void Open(string? folder) => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Local domains".</summary>
-    public static class QrImage
-    {
-        public static ImageSource Create(string text, int scale) => throw new NotImplementedException();
-    }
 }
 
 namespace Poodle.App.ViewModels
@@ -103,19 +90,6 @@ namespace Poodle.App.Views
 
     /// <summary>Pending: "Public server" (its .xaml).</summary>
     public partial class PublicServerView
-    {
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Local domains" (its .xaml).</summary>
-    public partial class SitesView
-    {
-        private ContentControl TabHost => throw new NotImplementedException();
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Local domains" (its .xaml).</summary>
-    public partial class VirtualHostsView
     {
         private void InitializeComponent() => throw new NotImplementedException();
     }

@@ -3,10 +3,13 @@ using Poodle.Core.Models;
 
 namespace Poodle.Core.Tests;
 
-/// <summary>An in-memory settings store for tests: Save only counts and raises Changed.</summary>
-internal sealed class TestSettingsStore : ISettingsStore
+/// <summary>
+/// Settings held in memory, so a test points the code at its own temporary folders; Save only
+/// counts and raises Changed.
+/// </summary>
+internal sealed class TestSettingsStore(PoodleSettings? current = null) : ISettingsStore
 {
-    public PoodleSettings Current { get; } = new();
+    public PoodleSettings Current { get; } = current ?? new();
     public int Saves { get; private set; }
     public event EventHandler<PoodleSettings>? Changed;
     public Task LoadAsync(CancellationToken ct = default) => Task.CompletedTask;
