@@ -22,7 +22,7 @@ public partial class App : Application
     // say exactly how long each phase took.
     private static readonly Stopwatch Boot = Stopwatch.StartNew();
 
-    private const string InstanceName = "Poodle.SingleInstance.v1";
+    internal const string InstanceName = "Poodle.SingleInstance.v1";
     private Mutex? _instanceMutex;
 
     private ServiceProvider? _provider;

@@ -39,29 +39,6 @@ namespace Poodle.Core.Data
     }
 }
 
-namespace Poodle.Core.Models
-{
-    /// <summary>Pending: "The main window".</summary>
-    public sealed class AccentOption
-    {
-        public string Key => throw new NotImplementedException();
-        public string Hex => throw new NotImplementedException();
-        public string Hex2 => throw new NotImplementedException();
-        public bool IsGradient => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "The main window".</summary>
-    public static class AccentPalette
-    {
-        public static IReadOnlyList<AccentOption> All => throw new NotImplementedException();
-        public static IReadOnlyList<AccentOption> Solid => throw new NotImplementedException();
-        public static IReadOnlyList<AccentOption> Blends => throw new NotImplementedException();
-        public static AccentOption Resolve(string? key) => throw new NotImplementedException();
-        public static bool IsCustom(string? key) => throw new NotImplementedException();
-        public static string? NormalizeHex(string? value) => throw new NotImplementedException();
-    }
-}
-
 namespace Poodle.Core.Terminal
 {
     /// <summary>Pending: "The built-in terminal".</summary>
