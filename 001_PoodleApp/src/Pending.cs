@@ -35,12 +35,6 @@ namespace Poodle.App.Services
 
 namespace Poodle.App.ViewModels
 {
-    /// <summary>Pending: "PHP versions".</summary>
-    public sealed class PhpViewModel : ObservableObject
-    {
-        public PhpViewModel() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Databases, Projects and Frameworks pages".</summary>
     public sealed class ProjectsViewModel : ObservableObject
     {
@@ -56,12 +50,6 @@ namespace Poodle.App.ViewModels
 
 namespace Poodle.App.Views
 {
-    /// <summary>Pending: "PHP versions" (its .xaml).</summary>
-    public partial class PhpView
-    {
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Databases, Projects and Frameworks pages" (its .xaml).</summary>
     public partial class ProjectsView
     {
@@ -74,33 +62,10 @@ namespace Poodle.App.Views
         private void InitializeComponent() => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "Logs, Info, Tools, Notifications and Settings pages" (its .xaml).</summary>
-    public partial class SettingsView
-    {
-        private ScrollViewer SectionScroll => throw new NotImplementedException();
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Local domains" (its .xaml).</summary>
     public partial class SitesView
     {
         private ContentControl TabHost => throw new NotImplementedException();
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "The built-in terminal" (its .xaml).</summary>
-    public partial class TerminalView
-    {
-        private TerminalControl Term => throw new NotImplementedException();
-        private ScrollBar Scroll => throw new NotImplementedException();
-        private TextBox SearchBox => throw new NotImplementedException();
-        private Button NewTabButton => throw new NotImplementedException();
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
-    /// <summary>Pending: "Logs, Info, Tools, Notifications and Settings pages" (its .xaml).</summary>
-    public partial class ToolsView
-    {
         private void InitializeComponent() => throw new NotImplementedException();
     }
 
