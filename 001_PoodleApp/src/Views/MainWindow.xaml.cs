@@ -65,12 +65,14 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The view model's first navigation comes at the end of its start-up, once the settings are
-    /// loaded; the pages are built after that, while the user is still looking at the dashboard.
+    /// loaded and the tray icon exists. A minimized start goes to the tray now that it can, and the
+    /// pages are built while the user is still looking at the dashboard.
     /// </summary>
     private void OnViewModelChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName != nameof(MainViewModel.IsDashboard) || _warmed) return;
         _warmed = true;
+        TrayIfMinimized();
         SettingsViewModel.WarmInstalledFonts();
         Dispatcher.InvokeAsync(WarmPages, DispatcherPriority.ApplicationIdle);
     }
@@ -202,8 +204,13 @@ public partial class MainWindow : Window
 
     private void OnStateChanged(object? sender, EventArgs e)
     {
-        if (WindowState == WindowState.Minimized && _settings.Current.MinimizeToTray && CanHideToTray) HideToTray();
+        TrayIfMinimized();
         ViewModel?.OnVisibilityChanged();
+    }
+
+    private void TrayIfMinimized()
+    {
+        if (WindowState == WindowState.Minimized && _settings.Current.MinimizeToTray && CanHideToTray) HideToTray();
     }
 
     /// <summary>
