@@ -137,12 +137,6 @@ namespace Poodle.App.Views
         private void InitializeComponent() => throw new NotImplementedException();
     }
 
-    /// <summary>Pending: "Public server" (its .xaml).</summary>
-    public partial class PublicServerView
-    {
-        private void InitializeComponent() => throw new NotImplementedException();
-    }
-
     /// <summary>Pending: "Logs, Info, Tools, Notifications and Settings pages" (its .xaml).</summary>
     public partial class SettingsView
     {

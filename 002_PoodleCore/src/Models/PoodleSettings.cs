@@ -130,7 +130,7 @@ public sealed class PoodleSettings
     public bool PublicFolderFirst { get; set; }
 
     /// <summary>JSON object of path to entry-file redirects.</summary>
-    public string PublicRoutes { get; set; }
+    public string PublicRoutes { get; set; } = string.Empty;
 
     /// <summary>Serve everything from one small process for an instant address.</summary>
     public bool PublicSpeedBoost { get; set; }

@@ -12,11 +12,10 @@ namespace Poodle.Core.Services;
 public static class ApacheSpeed
 {
     /// <summary>
-    /// Kept in step with the Include line below and the literal line appended in Apply; detection
-    /// and removal both match on this file name.
+    /// The include line is built from this name in <see cref="IncludeIsOn"/> and
+    /// <see cref="ApplyInclude"/>; detection and removal both match on this file name.
     /// </summary>
     public const string FileName = "httpd-poodle-speed.conf";
-    private const string Include = "IncludeOptional conf/extra/httpd-poodle-speed.conf";
     private const string TextTypes =
         "text/html text/plain text/css text/xml text/javascript application/javascript application/x-javascript "
       + "application/json application/ld+json application/manifest+json application/xml application/rss+xml "
@@ -25,16 +24,21 @@ public static class ApacheSpeed
     /// <summary>
     /// Any IO failure reads as off, so a caller never gets an exception from a status check.
     /// </summary>
-    public static bool IsOn(string apacheRoot)
+    public static bool IsOn(string apacheRoot) => IncludeIsOn(apacheRoot, FileName);
+
+    /// <summary>
+    /// Shared with <see cref="PublicShield"/>, which owns its own include the same way.
+    /// </summary>
+    internal static bool IncludeIsOn(string apacheRoot, string fileName)
     {
         try
         {
             var conf = Path.Combine(apacheRoot, "conf", "httpd.conf");
             // On only when both the include file exists and httpd.conf references it; either alone
             // reads as off.
-            return File.Exists(Path.Combine(apacheRoot, "conf", "extra", FileName))
+            return File.Exists(Path.Combine(apacheRoot, "conf", "extra", fileName))
                 && File.Exists(conf)
-                && File.ReadAllText(conf).Contains(Include, StringComparison.OrdinalIgnoreCase);
+                && File.ReadAllText(conf).Contains("IncludeOptional conf/extra/" + fileName, StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }
@@ -110,10 +114,17 @@ public static class ApacheSpeed
     /// Returns true only when a file was written or deleted, so a repeat call with the same switch
     /// returns false and logs nothing.
     /// </summary>
-    public static bool Apply(string apacheRoot, bool on)
+    public static bool Apply(string apacheRoot, bool on) =>
+        ApplyInclude(apacheRoot, FileName, () => Build(apacheRoot), on, "Public Boost (Apache)");
+
+    /// <summary>
+    /// Writes or removes one Poodle-owned include and its line in httpd.conf; shared with
+    /// <see cref="PublicShield"/>.
+    /// </summary>
+    internal static bool ApplyInclude(string apacheRoot, string fileName, Func<string> build, bool on, string logName)
     {
         var conf = Path.Combine(apacheRoot, "conf", "httpd.conf");
-        var target = Path.Combine(apacheRoot, "conf", "extra", FileName);
+        var target = Path.Combine(apacheRoot, "conf", "extra", fileName);
         if (!File.Exists(conf)) return false;
 
         bool changed = false;
@@ -122,11 +133,11 @@ public static class ApacheSpeed
         var lines = text.Replace("\r\n", "\n").Split('\n').ToList();
         // Any line mentioning the file name counts, including a commented-out or hand-written one,
         // so none is added twice.
-        bool present = lines.Any(l => l.Contains(FileName, StringComparison.OrdinalIgnoreCase));
+        bool present = lines.Any(l => l.Contains(fileName, StringComparison.OrdinalIgnoreCase));
 
         if (on)
         {
-            var content = Build(apacheRoot);
+            var content = build();
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // Rewritten only when the content differs, so an unchanged conf leaves the file and
             // its timestamp alone.
@@ -138,7 +149,7 @@ public static class ApacheSpeed
             if (!present)
             {
                 // _Core ships with commented-out Include lines; append at the end instead of editing one of those.
-                File.WriteAllText(conf, text.TrimEnd() + "\r\n\r\nIncludeOptional conf/extra/httpd-poodle-speed.conf\r\n",
+                File.WriteAllText(conf, text.TrimEnd() + "\r\n\r\nIncludeOptional conf/extra/" + fileName + "\r\n",
                     new UTF8Encoding(false));
                 changed = true;
             }
@@ -149,7 +160,7 @@ public static class ApacheSpeed
             {
                 // Removes every line naming the file, including ones not written here; the rest is
                 // rejoined with CRLF.
-                var kept = lines.Where(l => !l.Contains(FileName, StringComparison.OrdinalIgnoreCase));
+                var kept = lines.Where(l => !l.Contains(fileName, StringComparison.OrdinalIgnoreCase));
                 File.WriteAllText(conf, string.Join("\r\n", kept), new UTF8Encoding(false));
                 changed = true;
             }
@@ -158,7 +169,7 @@ public static class ApacheSpeed
             if (File.Exists(target)) { File.Delete(target); changed = true; }
         }
 
-        if (changed) Logging.PoodleLog.Info("Public Boost (Apache): " + (on ? "on" : "off"));
+        if (changed) Logging.PoodleLog.Info(logName + ": " + (on ? "on" : "off"));
         return changed;
     }
 }
