@@ -6,10 +6,6 @@ namespace Poodle.Core.Tests;
 /// <summary>The security probe and checklist on a local site that leaks its .env, and the shield that covers it.</summary>
 public sealed class SiteSecurityTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("poodle-security-").FullName;
-
-    public void Dispose() => Directory.Delete(_root, recursive: true);
-
     [Fact]
     public async Task ProbeReportsTheLeakedEnvOnly()
     {
@@ -60,4 +56,8 @@ public sealed class SiteSecurityTests : IDisposable
         Assert.False(PublicShield.IsOn(_root));
         Assert.DoesNotContain(PublicShield.FileName, File.ReadAllText(Path.Combine(conf, "httpd.conf")));
     }
+
+    private readonly string _root = Directory.CreateTempSubdirectory("poodle-security-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
 }
