@@ -23,7 +23,7 @@ public sealed class DatabaseAdminTests : IDisposable
     [InlineData("postgresql")]
     public async Task ListsCreatesExportsImportsMakesAUserAndDrops(string provider)
     {
-        var admin = Admin(provider);
+        var admin = await AdminAsync(provider);
         var name = "poodle_" + Guid.NewGuid().ToString("N")[..10];
         var copy = name + "_copy";
         try
@@ -73,7 +73,7 @@ public sealed class DatabaseAdminTests : IDisposable
     [InlineData("postgresql", "postgres")]
     public async Task AFailingStatementReportsTheServersReasonWithoutItsPrefix(string provider, string existing)
     {
-        var admin = Admin(provider);
+        var admin = await AdminAsync(provider);
 
         var result = await admin.CreateAsync(existing);
 
@@ -87,7 +87,7 @@ public sealed class DatabaseAdminTests : IDisposable
     /// A DatabaseAdmin over the running server, with Debian's clients linked in under the Windows
     /// names it looks for beside the server executable.
     /// </summary>
-    private DatabaseAdmin Admin(string provider)
+    private async Task<DatabaseAdmin> AdminAsync(string provider)
     {
         var postgres = provider == "postgresql";
         var bin = Directory.CreateDirectory(Path.Combine(_dir, provider, "bin")).FullName;
@@ -103,9 +103,15 @@ public sealed class DatabaseAdminTests : IDisposable
             ProviderId = provider,
             ExecutablePath = Path.Combine(bin, postgres ? "postgres.exe" : "mysqld.exe"),
             Port = postgres ? 5432 : 3306,
+            ProcessName = postgres ? "postgres" : "mariadbd",
         };
-        var settings = new MemorySettingsStore(new PoodleSettings { DatabaseRootPassword = RootPassword });
-        return new DatabaseAdmin(new ServiceOrchestrator([new RunningServer(definition)]), settings);
+        var settings = new TestSettingsStore(new PoodleSettings { DatabaseRootPassword = RootPassword });
+        // The controller finds the server .ci/run started by its port and process name, as a
+        // refresh does for a server already running when Poodle starts.
+        var server = new MySqlController(definition, new PortScanner(), new ProcessMonitor(), new Poodle.Core.Native.JobObject(), settings);
+        await server.RefreshAsync();
+        Assert.Equal(ServiceState.Running, server.Current.State);
+        return new DatabaseAdmin(new ServiceOrchestrator([server]), settings);
     }
 
     /// <summary>Debian keeps the real PostgreSQL clients per version; the newest is taken.</summary>
@@ -128,32 +134,4 @@ public sealed class DatabaseAdminTests : IDisposable
         await process.WaitForExitAsync(timeout.Token);
         return process.ExitCode == 0 ? (await output).Trim() : await errors;
     }
-
-    /// <summary>
-    /// The database controller as DatabaseAdmin sees it: MySqlController's base class is not written
-    /// yet, so this reports the server .ci/run started as running under the given definition.
-    /// </summary>
-    private sealed class RunningServer(ServiceDefinition definition) : IServiceController
-    {
-        public ServiceKind Kind => ServiceKind.MySql;
-        public ServiceDefinition Definition => definition;
-        public ServiceSnapshot Current => new(Kind, ServiceState.Running, 0, definition.Port, 0, 0, TimeSpan.Zero, null);
-        public event EventHandler<ServiceSnapshot>? Changed { add { } remove { } }
-        public Task<ServiceFailure> StartAsync(CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<ServiceFailure> StopAsync(CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<ServiceFailure> RestartAsync(CancellationToken ct = default) => throw new NotSupportedException();
-        public Task RefreshAsync(CancellationToken ct = default) => Task.CompletedTask;
-        public void Reconfigure(ServiceDefinition definition) => throw new NotSupportedException();
-    }
-}
-
-/// <summary>Settings held in memory, for code that reads ISettingsStore.Current.</summary>
-internal sealed class MemorySettingsStore(PoodleSettings settings) : ISettingsStore
-{
-    public PoodleSettings Current => settings;
-    public event EventHandler<PoodleSettings>? Changed { add { } remove { } }
-    public Task LoadAsync(CancellationToken ct = default) => Task.CompletedTask;
-    public void Save() { }
-    public void SaveNow() { }
-    public Task FlushAsync(CancellationToken ct = default) => Task.CompletedTask;
 }

@@ -8,7 +8,7 @@ namespace Poodle.Core.Tests;
 public sealed class PhpManagerTests : IDisposable
 {
     private readonly string _stack = Directory.CreateTempSubdirectory("poodle-php-").FullName;
-    private readonly MemorySettings _settings = new();
+    private readonly TestSettingsStore _settings = new();
     private readonly PhpManager _php;
 
     public PhpManagerTests()
@@ -114,16 +114,5 @@ public sealed class PhpManagerTests : IDisposable
         Assert.Equal((Folder("8.3.4"), 9803), PhpRuntimes.WorkerFor(_settings.Current, "8.3.4"));
         Assert.Null(PhpRuntimes.WorkerFor(_settings.Current, "7.4"));
         Assert.Null(PhpRuntimes.WorkerFor(_settings.Current, null));
-    }
-
-    private sealed class MemorySettings : ISettingsStore
-    {
-        public PoodleSettings Current { get; } = new();
-        public int Saves { get; private set; }
-        public event EventHandler<PoodleSettings>? Changed;
-        public Task LoadAsync(CancellationToken ct = default) => Task.CompletedTask;
-        public void Save() => SaveNow();
-        public void SaveNow() { Saves++; Changed?.Invoke(this, Current); }
-        public Task FlushAsync(CancellationToken ct = default) => Task.CompletedTask;
     }
 }

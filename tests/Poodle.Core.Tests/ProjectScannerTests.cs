@@ -21,7 +21,7 @@ public sealed class ProjectScannerTests : IDisposable
         File.WriteAllText(Path.Combine(Folder("shop", "public"), "index.php"), "<?php");
         File.WriteAllText(Path.Combine(Folder("chat"), "package.json"), """{ "dependencies": { "express": "^4.19.0" } }""");
         File.WriteAllText(Path.Combine(Folder("notes"), "README.md"), "just notes");
-        var settings = new MemorySettingsStore(new PoodleSettings { ProjectRoots = _root, ApachePort = 8080 });
+        var settings = new TestSettingsStore(new PoodleSettings { ProjectRoots = _root, ApachePort = 8080 });
 
         var found = new List<ProjectInfo>();
         await foreach (var project in new ProjectScanner(settings).ScanAsync()) found.Add(project);
@@ -41,7 +41,7 @@ public sealed class ProjectScannerTests : IDisposable
     public async Task WithoutProjectRootsTheStacksHtdocsIsScanned()
     {
         File.WriteAllText(Path.Combine(Folder("htdocs", "site"), "index.html"), "<h1>hi</h1>");
-        var settings = new MemorySettingsStore(new PoodleSettings { StackRoot = _root });
+        var settings = new TestSettingsStore(new PoodleSettings { StackRoot = _root });
 
         var found = new List<ProjectInfo>();
         await foreach (var project in new ProjectScanner(settings).ScanAsync()) found.Add(project);
