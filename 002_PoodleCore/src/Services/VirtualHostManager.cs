@@ -421,6 +421,10 @@ public sealed partial class VirtualHostManager : IVirtualHostManager
         builder.AppendLine($"    DocumentRoot \"{documentRoot}\"");
         // On every vhost, so a project with its own docroot still reaches the error pages.
         if (errorAlias is not null) builder.AppendLine($"    Alias /poodle-status \"{Fwd(errorAlias)}\"");
+        // The installed server page answers the errors Apache itself raises.
+        if (errorAlias is not null)
+            foreach (var code in new[] { 403, 404, 500, 502, 503 })
+                builder.AppendLine($"    ErrorDocument {code} {ErrorPageInstaller.AliasPath}/server-error.php");
         if (secure && sslDirectory is not null)
         {
             builder.AppendLine("    SSLEngine on");
