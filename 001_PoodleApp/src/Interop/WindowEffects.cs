@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Interop;
 
 namespace Poodle.App.Interop;
 
@@ -38,6 +39,18 @@ public static class WindowEffects
         SetTaskbar(SwHide);
     }
 
+    /// <summary>
+    /// Windows 11's Mica backdrop (the UseMica setting) behind the window's frame; older Windows
+    /// does not know the attribute and keeps its plain frame.
+    /// </summary>
+    public static void SetMica(Window window, bool on)
+    {
+        var handle = new WindowInteropHelper(window).Handle;
+        if (handle == nint.Zero) return;
+        int type = on ? MicaBackdrop : NoBackdrop;
+        DwmSetWindowAttribute(handle, SystemBackdropType, ref type, sizeof(int));
+    }
+
     public static void RestoreTaskbar()
     {
         _before = null;
@@ -49,6 +62,13 @@ public static class WindowEffects
         var taskbar = FindWindow("Shell_TrayWnd", null);
         if (taskbar != nint.Zero) ShowWindow(taskbar, command);
     }
+
+    private const int SystemBackdropType = 38;
+    private const int NoBackdrop = 1;
+    private const int MicaBackdrop = 2;
+
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmSetWindowAttribute(nint window, int attribute, ref int value, int size);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern nint FindWindow(string className, string? windowName);

@@ -41,13 +41,18 @@ public partial class MainWindow : Window
         StateChanged += OnStateChanged;
         Closing += OnClosing;
         KeyDown += OnWindowKey;
+        SourceInitialized += (_, _) => WindowEffects.SetMica(this, _settings.Current.UseMica);
         // A page swap is a whole new screen; it eases in rather than cutting.
         Binding.AddTargetUpdatedHandler(PageHost, (_, _) => Motion.FadeIn(PageHost));
     }
 
     private MainViewModel? ViewModel => DataContext as MainViewModel;
 
-    private void OnSettingsChanged(object? sender, PoodleSettings settings) => Motion.Enabled = settings.AnimationsEnabled;
+    private void OnSettingsChanged(object? sender, PoodleSettings settings)
+    {
+        Motion.Enabled = settings.AnimationsEnabled;
+        Dispatcher.BeginInvoke(() => WindowEffects.SetMica(this, settings.UseMica));
+    }
 
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
