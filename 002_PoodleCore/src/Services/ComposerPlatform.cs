@@ -85,7 +85,7 @@ public static partial class ComposerPlatform
 
     /// A bare "8" is a valid minimum but fails Version.TryParse, which needs at
     /// least two components. Pad so the comparison is numeric, not text.
-    private static string Pad(string version) => version.Split('.').Length switch
+    internal static string Pad(string version) => version.Split('.').Length switch
     {
         1 => version + ".0.0",
         2 => version + ".0",

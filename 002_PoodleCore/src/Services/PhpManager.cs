@@ -59,7 +59,7 @@ public sealed class PhpManager : IPhpManager
         var active = Active;
         return await Task.Run(() =>
         {
-            var stack = PhpRuntimes.StackRoot(settings);
+            var stack = PoodlePaths.StackRoot(settings);
             // php.ini points session, upload and log paths at these, and PHP does not create them.
             foreach (var folder in new[] { "sessions", "tmp", "logs" })
                 Directory.CreateDirectory(Path.Combine(stack, folder));
@@ -161,7 +161,11 @@ public sealed class PhpManager : IPhpManager
             confChanged = true;
         }
         if (confChanged)
+        {
+            // The first Poodle edit keeps the original, which an Apache repair restores from.
+            PhpIniWriter.BackupOnce(conf);
             File.WriteAllText(conf, string.Join("\r\n", lines), new UTF8Encoding(false));
+        }
         return changed || confChanged;
     }
 }

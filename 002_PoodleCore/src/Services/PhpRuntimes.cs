@@ -23,7 +23,7 @@ public static partial class PhpRuntimes
     /// </summary>
     public static string? Find(PoodleSettings settings, string branch, bool wantCgi) =>
         Installed(settings)
-            .Where(v => Branch(v.Version) == Branch(branch))
+            .Where(v => v.Version == Branch(branch))
             .Where(v => !wantCgi || File.Exists(Path.Combine(v.Directory, "php-cgi.exe")))
             .Select(v => v.Directory)
             .FirstOrDefault();
@@ -54,7 +54,7 @@ public static partial class PhpRuntimes
     internal static IReadOnlyList<PhpVersion> Installed(PoodleSettings settings)
     {
         var root = string.IsNullOrWhiteSpace(settings.PhpRoot)
-            ? Path.Combine(StackRoot(settings), "php")
+            ? Path.Combine(PoodlePaths.StackRoot(settings), "php")
             : settings.PhpRoot;
         if (!Directory.Exists(root)) return [];
 
@@ -66,7 +66,7 @@ public static partial class PhpRuntimes
             var full = VersionNumber().Match(Path.GetFileName(folder)) is { Success: true } m
                 ? m.Value
                 : PhpIniWriter.FileMajorMinor(exe);
-            if (full is null || !Version.TryParse(full.Split('.').Length == 2 ? full + ".0" : full, out var sort))
+            if (full is null || !Version.TryParse(ComposerPlatform.Pad(full), out var sort))
                 continue;
             found.Add((sort, new PhpVersion(Branch(full)!, folder, exe)
             {
@@ -80,10 +80,6 @@ public static partial class PhpRuntimes
     /// <summary>The Apache module DLL shipped in a thread-safe PHP build (php8apache2_4.dll), or null.</summary>
     internal static string? ApacheDll(string folder) =>
         Directory.EnumerateFiles(folder, "php*apache2_4.dll").FirstOrDefault();
-
-    /// <summary>The stack's folder; an unset one is the folder Poodle runs from.</summary>
-    internal static string StackRoot(PoodleSettings settings) =>
-        string.IsNullOrWhiteSpace(settings.StackRoot) ? PoodlePaths.Root : settings.StackRoot;
 
     [GeneratedRegex(@"\d+\.\d+(?:\.\d+)?")]
     private static partial Regex VersionNumber();

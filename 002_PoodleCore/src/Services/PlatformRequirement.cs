@@ -13,12 +13,10 @@ public sealed record PlatformRequirement(string Required, string Source)
         return have != null && need != null && have >= need;
     }
 
-    /// <summary>"8" and "8.3" are padded to three parts; a suffix such as "-dev" is ignored.</summary>
+    /// <summary>"8" and "8.3" are padded as Composer's own floor is; a suffix such as "-dev" is ignored.</summary>
     private static Version? Parse(string value)
     {
         var digits = new string(value.Trim().TakeWhile(c => char.IsDigit(c) || c == '.').ToArray()).Trim('.');
-        var parts = digits.Split('.', StringSplitOptions.RemoveEmptyEntries).Take(3).ToList();
-        while (parts.Count is > 0 and < 3) parts.Add("0");
-        return Version.TryParse(string.Join('.', parts), out var parsed) ? parsed : null;
+        return Version.TryParse(ComposerPlatform.Pad(digits), out var parsed) ? parsed : null;
     }
 }

@@ -13,4 +13,8 @@ public static class PoodlePaths
     public static string ToolsRoot => Path.Combine(Root, "tools");
 
     public static string ToolDirectory(string toolId) => Path.Combine(ToolsRoot, toolId);
+
+    /// <summary>The stack's folder; an unset one is the folder Poodle runs from.</summary>
+    public static string StackRoot(Models.PoodleSettings settings) =>
+        string.IsNullOrWhiteSpace(settings.StackRoot) ? Root : settings.StackRoot;
 }

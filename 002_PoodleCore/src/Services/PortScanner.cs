@@ -90,7 +90,7 @@ public sealed class PortScanner : IPortScanner
             try { path = process.MainModule?.FileName; } catch { /* not ours to open */ }
             return new PortOwner(port, pid, process.ProcessName, path);
         }
-        catch (ArgumentException)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
         {
             // Gone between the table and the lookup; the id is still the best answer.
             return new PortOwner(port, pid, "PID " + pid, null);

@@ -14,7 +14,7 @@ public sealed class ProcessMonitor : IProcessMonitor, IAsyncDisposable
 {
     private readonly ConcurrentDictionary<Watcher, byte> _watchers = new();
     private readonly CancellationTokenSource _stop = new();
-    private PeriodicTimer _timer = new(TimeSpan.FromMilliseconds(2000));
+    private readonly PeriodicTimer _timer = new(TimeSpan.FromMilliseconds(2000));
     private Task? _loop;
     private volatile bool _countersEnabled = true;
 
@@ -84,7 +84,8 @@ public sealed class ProcessMonitor : IProcessMonitor, IAsyncDisposable
             try
             {
                 process.Refresh();
-                if (process.HasExited) return;
+                // An exit is reported as a tick without a sample, so the watcher checks the process.
+                if (process.HasExited) { onTick(null); return; }
                 var cpu = process.TotalProcessorTime;
                 var now = Stopwatch.GetTimestamp();
                 var percent = _lastAt == 0

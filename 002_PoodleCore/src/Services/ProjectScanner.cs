@@ -51,7 +51,7 @@ public sealed class ProjectScanner(ISettingsStore settings) : IProjectScanner
     /// </summary>
     public static IReadOnlyList<string> Roots(PoodleSettings cfg) => cfg.ProjectRootList.Count > 0
         ? cfg.ProjectRootList
-        : [Path.Combine(string.IsNullOrWhiteSpace(cfg.StackRoot) ? PoodlePaths.Root : cfg.StackRoot, "htdocs")];
+        : [Path.Combine(PoodlePaths.StackRoot(cfg), "htdocs")];
 
     private static ProjectInfo? Identify(string dir, int apachePort)
     {

@@ -10,20 +10,10 @@ namespace Poodle.Core.Services;
 /// </summary>
 public static class StackLocator
 {
-    /// <summary>Deep enough for apache\httpd-2.4.x\Apache24\bin\httpd.exe.</summary>
-    private static readonly EnumerationOptions Search = new()
-    {
-        RecurseSubdirectories = true,
-        MaxRecursionDepth = 4,
-        IgnoreInaccessible = true,
-        MatchCasing = MatchCasing.CaseInsensitive,
-        AttributesToSkip = FileAttributes.ReparsePoint,
-    };
-
     /// <summary>In the order the App hands them to the controllers: Apache, MySQL, FileZilla, Tomcat, Mailpit, Redis.</summary>
     public static IReadOnlyList<ServiceDefinition> BuildDefinitions(PoodleSettings settings, bool discover = true)
     {
-        var root = string.IsNullOrWhiteSpace(settings.StackRoot) ? PoodlePaths.Root : settings.StackRoot;
+        var root = PoodlePaths.StackRoot(settings);
         return
         [
             WebServer(settings, root, discover),
@@ -207,7 +197,7 @@ public static class StackLocator
         var usual = Path.Combine(home, relative);
         if (File.Exists(usual)) return usual;
         if (File.Exists(Path.Combine(home, name))) return Path.Combine(home, name);
-        return Directory.EnumerateFiles(home, name, Search).FirstOrDefault();
+        return Directory.EnumerateFiles(home, name, ToolFolders.ShallowSearch).FirstOrDefault();
     }
 
     private static string Folder(string path) => Path.GetDirectoryName(path) ?? string.Empty;

@@ -32,8 +32,7 @@ public sealed class UpdateService : IUpdateService
     {
         _settings = settings;
         _downloadFolder = Path.Combine(dataDirectory, "updates");
-        var version = typeof(UpdateService).Assembly.GetName().Version ?? new Version(1, 0, 0);
-        CurrentVersion = $"{version.Major}.{version.Minor}.{Math.Max(0, version.Build)}";
+        CurrentVersion = typeof(UpdateService).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
         // Packages can be large and slow lines slow, so only the manifest gets a short timeout.
         _http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("Poodle/" + CurrentVersion);
@@ -122,7 +121,7 @@ public sealed class UpdateService : IUpdateService
 
             File.Move(partial, target, overwrite: true);
             DownloadedFile = target;
-            _downloadedInstaller = ReferenceEquals(package, manifest.Setup);
+            _downloadedInstaller = manifest.PrefersInstaller;
             Report(UpdateState.Ready, 100);
             return true;
         }
