@@ -1,6 +1,7 @@
 """Shared by the cloudflared and ngrok stand-ins: a real HTTP forwarder on 127.0.0.1 that relays
 every request to the local origin, the way the tunnel's edge would, adding the visitor headers the
-real tunnels add (Cf-Connecting-Ip, X-Forwarded-For)."""
+real tunnels add (Cf-Connecting-Ip, X-Forwarded-For). The Cloudflare API stand-in reuses its
+request-body reader."""
 import http.client
 import http.server
 import signal

@@ -5,6 +5,7 @@ using Poodle.Core.Services;
 namespace Poodle.Core.Tests;
 
 /// <summary>CloudflareDnsService against the Cloudflare API stand-in (stubs/cloudflare-api).</summary>
+[Collection("ProcessEnvironment")]
 public sealed class CloudflareDnsServiceTests : IDisposable
 {
     private const string Token = "test-token";

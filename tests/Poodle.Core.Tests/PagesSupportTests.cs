@@ -4,6 +4,7 @@ using Poodle.Core.Services;
 namespace Poodle.Core.Tests;
 
 /// <summary>The Core code behind the Logs, Info, Tools and Settings pages.</summary>
+[Collection("ProcessEnvironment")]
 public sealed class PagesSupportTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("poodle-pages-").FullName;

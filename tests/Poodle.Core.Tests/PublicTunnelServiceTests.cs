@@ -3,6 +3,7 @@ using Poodle.Core.Services;
 namespace Poodle.Core.Tests;
 
 /// <summary>PublicTunnelService with the cloudflared and ngrok stand-ins (stubs/).</summary>
+[Collection("ProcessEnvironment")]
 public sealed class PublicTunnelServiceTests : IDisposable
 {
     private readonly LocalOrigin _origin = new();

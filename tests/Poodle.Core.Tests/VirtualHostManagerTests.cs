@@ -12,7 +12,7 @@ public sealed class VirtualHostManagerTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    /// <summary>Nothing here may ask for elevation: the test host has no hosts-file entry.</summary>
+    /// <summary>Nothing here may ask for elevation: the test host has no hosts-file entry, and the hosts file is only written on Windows.</summary>
     private sealed class NoElevation : IElevator
     {
         public bool IsElevated => false;

@@ -18,7 +18,7 @@ public sealed record SiteCheck(string Code, string? Detail = null, int? Status =
 public static class PublicSiteDoctor
 {
     /// <summary>Names Poodle uses for sites on the machine.</summary>
-    private static readonly string[] LocalSuffixes = [".poodle", ".test", ".local", ".localhost"];
+    private static readonly string[] LocalSuffixes = [".poodle", ".test", ".local", ".localhost", ".invalid", ".example"];
 
     public static async Task<SiteCheck> CheckAsync(string hostname, string? localName, CancellationToken ct = default)
     {
@@ -110,7 +110,7 @@ public static class PublicSiteDoctor
         catch { return false; }
     }
 
-    private static bool IsLocalName(string host)
+    internal static bool IsLocalName(string host)
         => host is "localhost" or "127.0.0.1" or "::1"
            || LocalSuffixes.Any(suffix => host.EndsWith(suffix, StringComparison.OrdinalIgnoreCase));
 

@@ -64,11 +64,8 @@ public static class SiteBooster
             new("memory", "php", memory == "-1" || Megabytes(ini, "memory_limit") >= MachinePower.MemoryLimitMb, ini is not null),
         };
 
-        // The same project folder SiteSecurity judges: the stored one, else the folder above a
-        // public\ document root.
-        var project = !string.IsNullOrWhiteSpace(host.ProjectPath) && Directory.Exists(host.ProjectPath)
-            ? host.ProjectPath
-            : Path.GetDirectoryName(host.DocumentRoot.TrimEnd('\\', '/')) ?? host.DocumentRoot;
+        // The same project folder SiteSecurity judges.
+        var project = SiteSecurity.ProjectFolder(host);
         if (File.Exists(Path.Combine(project, "artisan")))
         {
             // The cached config is what optimize writes and optimize:clear removes. Detail carries

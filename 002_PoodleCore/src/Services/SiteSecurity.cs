@@ -29,6 +29,12 @@ public static class SiteSecurity
         { Timeout = TimeSpan.FromSeconds(12) };
     }
 
+    /// <summary>The stored project folder, else the folder above a public\ document root.</summary>
+    internal static string ProjectFolder(VirtualHost host) =>
+        !string.IsNullOrWhiteSpace(host.ProjectPath) && Directory.Exists(host.ProjectPath)
+            ? host.ProjectPath
+            : Path.GetDirectoryName(host.DocumentRoot.TrimEnd('\\', '/')) ?? host.DocumentRoot;
+
     /// <summary>The app-level part of the checklist; <paramref name="shieldOn"/> is the shield state.</summary>
     public static IReadOnlyList<SecurityItem> Inspect(VirtualHost host, bool shieldOn)
     {
@@ -41,9 +47,7 @@ public static class SiteSecurity
         };
 
         // Where the framework actually points — not where DocumentRoot is assumed to be.
-        var project = !string.IsNullOrWhiteSpace(host.ProjectPath) && Directory.Exists(host.ProjectPath)
-            ? host.ProjectPath
-            : Path.GetDirectoryName(host.DocumentRoot.TrimEnd('\\', '/')) ?? host.DocumentRoot;
+        var project = ProjectFolder(host);
         var exposed = false;
         try
         {
