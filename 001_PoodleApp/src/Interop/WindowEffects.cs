@@ -5,14 +5,18 @@ using System.Windows.Interop;
 namespace Poodle.App.Interop;
 
 /// <summary>
-/// Full screen for the main window (F11). The taskbar is hidden while it lasts, because a
-/// maximized borderless window still leaves an always-on-top taskbar over its bottom edge; App
-/// restores the taskbar on exit, since a hidden one would otherwise outlive Poodle.
+/// Full screen for the main window (F11), and the Mica frame the UseMica setting asks for. The
+/// taskbar is hidden while full screen lasts, because a maximized borderless window still leaves an
+/// always-on-top taskbar over its bottom edge; App restores the taskbar on exit, since a hidden one
+/// would otherwise outlive Poodle.
 /// </summary>
 public static class WindowEffects
 {
     private const int SwHide = 0;
     private const int SwShow = 5;
+    private const int SystemBackdropType = 38;
+    private const int NoBackdrop = 1;
+    private const int MicaBackdrop = 2;
 
     private static (WindowStyle Style, WindowState State, ResizeMode Resize)? _before;
 
@@ -62,10 +66,6 @@ public static class WindowEffects
         var taskbar = FindWindow("Shell_TrayWnd", null);
         if (taskbar != nint.Zero) ShowWindow(taskbar, command);
     }
-
-    private const int SystemBackdropType = 38;
-    private const int NoBackdrop = 1;
-    private const int MicaBackdrop = 2;
 
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint window, int attribute, ref int value, int size);

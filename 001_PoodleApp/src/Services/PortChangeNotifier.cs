@@ -24,8 +24,13 @@ public sealed class PortChangeNotifier
         if (_started) return;
         _started = true;
         _orchestrator.PortMoved += (_, e) => _notifier.Info(
-            $"{e.ServiceName} moved to port {e.To}",
-            $"Port {e.From} is used by {e.TakenBy}, so {e.ServiceName} now runs on port {e.To}. The new port is saved in Settings → Ports.",
+            string.Format(Localized("Str.Port.Moved", "{0} moved to port {1}"), e.ServiceName, e.To),
+            string.Format(Localized("Str.Port.MovedBody",
+                    "Port {0} is used by {1}, so {2} now runs on port {3}. The new port is saved in Settings → Ports."),
+                e.From, e.TakenBy, e.ServiceName, e.To),
             notificationId: $"port-moved-{e.Kind}-{e.To}");
     }
+
+    private static string Localized(string key, string fallback) =>
+        System.Windows.Application.Current?.TryFindResource(key) as string ?? fallback;
 }

@@ -25,8 +25,9 @@ public sealed class PhpViewModel : ObservableObject, ILazyPage
     {
         _php = php;
         _orchestrator = orchestrator;
-        // Discovery and switches elsewhere (dashboard picker, palette) raise this off the UI thread.
-        _php.VersionsChanged += (_, _) => Application.Current?.Dispatcher.InvokeAsync(Refresh);
+        // Discovery and switches elsewhere (dashboard picker, palette) raise this off the UI thread;
+        // a page not opened yet reads it all when it opens.
+        _php.VersionsChanged += (_, _) => Application.Current?.Dispatcher.InvokeAsync(() => { if (_loaded) Refresh(); });
 
         SwitchCommand = new AsyncRelayCommand(SwitchAsync, p => p is PhpVersion v && v != Active);
         ToggleExtensionCommand = new RelayCommand(ToggleExtension, p => p is PhpExtension && Active is not null);
@@ -89,7 +90,7 @@ public sealed class PhpViewModel : ObservableObject, ILazyPage
             Status = string.Format(Localized("Str.Php.SwitchFailed", "PHP {0} could not be made active."), version.Version);
             return;
         }
-        Status = string.Format(Localized("Str.Php.Switched", "PHP {0} is now active."), version.Version);
+        Status = string.Format(Localized("Str.Toast.PhpSwitched", "PHP {0} is now active."), version.Version);
         var apache = _orchestrator[ServiceKind.Apache];
         // A stopped Apache stays stopped; it loads the new PHP when it next starts.
         if (apache.Current.State == ServiceState.Running)

@@ -110,7 +110,6 @@ public sealed class ServiceCardViewModel : ObservableObject, IDisposable
         try
         {
             await _service.RefreshAsync().ConfigureAwait(true);
-            Apply(_service.Current);
         }
         catch (Exception ex)
         {
@@ -154,13 +153,13 @@ public sealed class ServiceCardViewModel : ObservableObject, IDisposable
             return;
         }
 
-        await RunAsync(() => IsRunning ? _service.StopAsync() : _orchestrator.StartWithDependenciesAsync(Kind)!)
+        await RunAsync(() => IsRunning ? _service.StopAsync() : _orchestrator.StartWithDependenciesAsync(Kind))
             .ConfigureAwait(true);
     }
 
     private Task RestartAsync() => RunAsync(() => _service.RestartAsync());
 
-    private async Task RunAsync(Func<Task<ServiceFailure>> action)
+    private async Task RunAsync(Func<Task<ServiceFailure?>> action)
     {
         IsBusy = true;
         try
@@ -198,7 +197,7 @@ public sealed class ServiceCardViewModel : ObservableObject, IDisposable
                 Id = provider.Id,
                 Name = provider.Name,
                 WingetId = provider.WingetId,
-                HomeUrl = provider.DownloadUrl,
+                DownloadUrl = provider.DownloadUrl,
             }).ConfigureAwait(true);
             if (!result.Ok)
             {
