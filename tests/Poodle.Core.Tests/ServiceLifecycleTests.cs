@@ -99,6 +99,23 @@ public sealed class ServiceLifecycleTests : IAsyncLifetime
         Assert.Equal("+PONG", await PingAsync(now));
     }
 
+    [Fact]
+    public async Task RedisUnpackedLaterIntoAVersionFolderIsFoundOnReconfigure()
+    {
+        Directory.Delete(Path.Combine(_stack, "redis"), recursive: true);
+        var orchestrator = Orchestrator();
+        Assert.False(orchestrator[ServiceKind.Redis].Definition.IsInstalled);
+
+        // Copies, not links: the stack search skips reparse points.
+        var unpacked = Directory.CreateDirectory(Path.Combine(_stack, "redis", "Redis-7.2.4-Windows-x64")).FullName;
+        File.Copy("/usr/bin/redis-server", Path.Combine(unpacked, "redis-server.exe"));
+        File.Copy("/usr/bin/redis-cli", Path.Combine(unpacked, "redis-cli.exe"));
+        orchestrator.Reconfigure(_store.Current);
+
+        Assert.Null(await orchestrator.StartWithDependenciesAsync(ServiceKind.Redis));
+        Assert.Equal("+PONG", await PingAsync(_store.Current.RedisPort));
+    }
+
     private static int FreePort()
     {
         using var probe = new TcpListener(IPAddress.Loopback, 0);

@@ -169,8 +169,8 @@ public static class StackLocator
     /// <summary>
     /// The program for a slot: the configured file, or the program inside a configured folder;
     /// with nothing configured, the one found under <paramref name="folder"/> of the stack or on
-    /// PATH (remembered through <paramref name="remember"/>). Without discovery, or when nothing
-    /// is found, the stack's usual place, where it would be once installed.
+    /// PATH, remembered through <paramref name="remember"/> only with <paramref name="discover"/>.
+    /// When nothing is found, the stack's usual place, where it would be once installed.
     /// </summary>
     private static string Locate(string configured, string root, string folder, string relative, bool discover,
         Action<string> remember)
@@ -183,9 +183,9 @@ public static class StackLocator
         }
 
         var home = Path.Combine(root, folder);
-        if (discover && (Find(home, relative, name) ?? FindOnPath(name)) is { } found)
+        if ((Find(home, relative, name) ?? FindOnPath(name)) is { } found)
         {
-            remember(found);
+            if (discover) remember(found);
             return found;
         }
         return Path.Combine(home, relative);
