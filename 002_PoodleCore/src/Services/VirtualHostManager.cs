@@ -281,8 +281,8 @@ public sealed partial class VirtualHostManager : IVirtualHostManager
         string text = File.Exists(file) ? await File.ReadAllTextAsync(file, ct).ConfigureAwait(false) : string.Empty;
 
         string? sslDirectory = SslDirectory;
-        string errorFolder = ErrorPageInstaller.FolderFor(_settings.Current.StackRoot);
-        string? errorAlias = File.Exists(ErrorPageInstaller.ServerPathFor(_settings.Current.StackRoot))
+        string errorFolder = ErrorPageInstaller.FolderFor(PoodlePaths.StackRoot(_settings.Current));
+        string? errorAlias = File.Exists(ErrorPageInstaller.ServerPathFor(PoodlePaths.StackRoot(_settings.Current)))
             ? errorFolder
             : null;
         var block = new StringBuilder();
