@@ -48,6 +48,7 @@ public sealed class FrameworksViewModel : ObservableObject
     ];
 
     private readonly CommandRunner _runner;
+    private readonly ProjectTools _tools;
     private readonly ISettingsStore _settings;
     private readonly ProjectsViewModel _projects;
 
@@ -59,9 +60,10 @@ public sealed class FrameworksViewModel : ObservableObject
     private string? _createdPath;
     private bool _isBusy;
 
-    public FrameworksViewModel(CommandRunner runner, ISettingsStore settings, ProjectsViewModel projects)
+    public FrameworksViewModel(CommandRunner runner, ProjectTools tools, ISettingsStore settings, ProjectsViewModel projects)
     {
         _runner = runner;
+        _tools = tools;
         _settings = settings;
         _projects = projects;
 
@@ -144,15 +146,28 @@ public sealed class FrameworksViewModel : ObservableObject
         try
         {
             Directory.CreateDirectory(folder);
-            await foreach (var line in _runner.RunAsync(command, folder, null).ConfigureAwait(true))
+            int? exitCode;
+            if (command.StartsWith("composer ", StringComparison.Ordinal))
             {
-                output.AppendLine(line.Text);
+                // Poodle's own Composer under a PHP it has: the App's PATH holds neither.
+                var result = await _tools.ComposerAsync(folder, command["composer ".Length..]).ConfigureAwait(true);
+                output.AppendLine(result.Output);
                 Output = output.ToString();
+                exitCode = result.Ok ? 0 : null;
+            }
+            else
+            {
+                await foreach (var line in _runner.RunAsync(command, folder, null).ConfigureAwait(true))
+                {
+                    output.AppendLine(line.Text);
+                    Output = output.ToString();
+                }
+                exitCode = _runner.LastExitCode;
             }
 
             // The exit code is read from the shared runner after the stream ends; a missing code
             // counts as failure.
-            if (_runner.LastExitCode == 0 && Directory.Exists(target))
+            if (exitCode == 0 && Directory.Exists(target))
             {
                 CreatedPath = target;
                 Status = string.Format(Text("Str.Frameworks.Created", "{0} is ready in {1}."), card.Name, target);
@@ -161,7 +176,7 @@ public sealed class FrameworksViewModel : ObservableObject
             else
             {
                 Error = string.Format(Text("Str.Frameworks.Failed", "The create command stopped with code {0}. See the output below."),
-                    _runner.LastExitCode?.ToString() ?? "?");
+                    exitCode?.ToString() ?? "?");
             }
         }
         catch (Exception ex)
