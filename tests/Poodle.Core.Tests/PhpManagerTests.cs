@@ -55,17 +55,22 @@ public sealed class PhpManagerTests : IDisposable
     }
 
     [Fact]
-    public async Task ExtensionSwitchedOffStaysOffThroughRepair()
+    public async Task ExtensionSwitchedOffStaysOffThroughRepairAndOneWithoutItsDllStaysOff()
     {
         await _php.EnsureConfiguredAsync();
-        var ini = _php.Active!.IniPath;
+        var php = _php.Active!;
+        var ini = php.IniPath;
 
-        Assert.True(PhpIniWriter.SetExtension(ini, "gd", enabled: false));
+        Assert.True(PhpIniWriter.SetExtension(php, "gd", enabled: false));
         await _php.EnsureConfiguredAsync();
 
         Assert.False(PhpIniWriter.ReadExtensions(ini).Single(e => e.Name == "gd").Enabled);
-        Assert.True(PhpIniWriter.SetExtension(ini, "gd", enabled: true));
+        Assert.True(PhpIniWriter.SetExtension(php, "gd", enabled: true));
         Assert.True(PhpIniWriter.ReadExtensions(ini).Single(e => e.Name == "gd").Enabled);
+
+        File.AppendAllText(ini, "\r\n;extension=oci8");
+        Assert.False(PhpIniWriter.SetExtension(php, "oci8", enabled: true));
+        Assert.False(PhpIniWriter.ReadExtensions(ini).Single(e => e.Name == "oci8").Enabled);
     }
 
     [Fact]

@@ -103,8 +103,10 @@ public sealed class PhpViewModel : ObservableObject, ILazyPage
         if (parameter is not PhpExtension extension || Active is null) return;
         try
         {
-            PhpIniWriter.SetExtension(Active.IniPath, extension.Name, !extension.Enabled);
-            Status = Localized("Str.Php.RestartToApply", "Saved to php.ini. Restart Apache for it to take effect.");
+            // Off is never refused; on is, when this PHP has no DLL for the extension.
+            Status = PhpIniWriter.SetExtension(Active, extension.Name, !extension.Enabled) || extension.Enabled
+                ? Localized("Str.Php.RestartToApply", "Saved to php.ini. Restart Apache for it to take effect.")
+                : string.Format(Localized("Str.Php.ExtensionMissing", "{0} stays off: this PHP has no ext\\php_{0}.dll."), extension.Name);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

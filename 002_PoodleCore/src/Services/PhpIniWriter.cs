@@ -206,10 +206,13 @@ public static class PhpIniWriter
     /// <summary>
     /// Turns one extension on or off in php.ini; returns whether the file changed. Off comments
     /// out every line of it with <see cref="UserOffMarker"/>, so <see cref="Ensure"/> leaves it
-    /// off; on re-activates its first line, or appends one when the file never named it.
+    /// off; on re-activates its first line, or appends one when the file never named it. On is
+    /// refused for an extension whose DLL this PHP lacks, as <see cref="Ensure"/> never enables one.
     /// </summary>
-    public static bool SetExtension(string iniPath, string name, bool enabled)
+    public static bool SetExtension(PhpVersion version, string name, bool enabled)
     {
+        var iniPath = version.IniPath;
+        if (enabled && !AvailableExtensions(version).Contains(name)) return false;
         var lines = File.ReadAllText(iniPath).Replace("\r\n", "\n").Split('\n').ToList();
         var mine = Enumerable.Range(0, lines.Count)
             .Select(i => (Index: i, Line: ExtensionLine(lines[i])))
