@@ -1,7 +1,7 @@
 """Shared by the cloudflared and ngrok stand-ins: a real HTTP forwarder on 127.0.0.1 that relays
-every request to the local origin, the way the tunnel's edge would, adding the visitor headers the
-real tunnels add (Cf-Connecting-Ip, X-Forwarded-For). The Cloudflare API stand-in reuses its
-request-body reader."""
+every request to the local origin (for a named tunnel, the origin of the ingress rule its Host
+names), the way the tunnel's edge would, adding the visitor headers the real tunnels add
+(Cf-Connecting-Ip, X-Forwarded-For). The Cloudflare API stand-in reuses its request-body reader."""
 import http.client
 import http.server
 import signal
@@ -12,17 +12,24 @@ import urllib.parse
 HOP = {"connection", "keep-alive", "transfer-encoding", "te", "upgrade", "proxy-connection", "host"}
 
 
-def serve(origin, host_header, extra_headers):
-    """Starts forwarding to `origin`; returns the address it listens on."""
-    target = urllib.parse.urlsplit(origin)
+def serve(origin, host_header, extra_headers, routes=None):
+    """Starts forwarding to `origin`; returns the address it listens on. `routes` (hostname ->
+    (origin, Host header)) sends the hostnames it lists to their own origins, as a named tunnel's
+    ingress rules do; an origin `http_status:CODE` answers with that status instead."""
 
     class Relay(http.server.BaseHTTPRequestHandler):
         protocol_version = "HTTP/1.1"
 
         def relay(self):
             body = read_body(self) or None
+            asked = self.headers.get("Host", "").split(":")[0].lower()
+            service, header = (routes or {}).get(asked, (origin, host_header))
+            if service.startswith("http_status:"):
+                self.send_error(int(service.split(":")[1]))
+                return
+            target = urllib.parse.urlsplit(service)
             headers = {k: v for k, v in self.headers.items() if k.lower() not in HOP}
-            headers["Host"] = host_header or self.headers.get("Host") or target.netloc
+            headers["Host"] = header or self.headers.get("Host") or target.netloc
             headers.update(extra_headers)
             conn = http.client.HTTPConnection(target.hostname, target.port or 80, timeout=30)
             try:

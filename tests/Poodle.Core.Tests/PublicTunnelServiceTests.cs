@@ -1,24 +1,35 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Poodle.Core.Services;
 
 namespace Poodle.Core.Tests;
 
-/// <summary>PublicTunnelService with the cloudflared and ngrok stand-ins (stubs/).</summary>
+/// <summary>PublicTunnelService with the cloudflared, ngrok and Cloudflare API stand-ins (stubs/).</summary>
 [Collection("ProcessEnvironment")]
 public sealed class PublicTunnelServiceTests : IDisposable
 {
     private readonly LocalOrigin _origin = new();
     private readonly PublicTunnelService _tunnel = new();
+    private readonly string _cloudflaredHome = Directory.CreateTempSubdirectory("poodle-cloudflared-").FullName;
+    private Process? _api;
 
     public PublicTunnelServiceTests()
     {
         Environment.SetEnvironmentVariable("POODLE_CLOUDFLARED", LocalOrigin.Stub("cloudflared"));
         Environment.SetEnvironmentVariable("POODLE_NGROK", LocalOrigin.Stub("ngrok"));
+        Environment.SetEnvironmentVariable("TUNNEL_ORIGIN_CERT", Path.Combine(_cloudflaredHome, "cert.pem"));
     }
 
     public void Dispose()
     {
         _tunnel.StopAsync().GetAwaiter().GetResult();
+        _tunnel.DisconnectCloudflare();
+        Environment.SetEnvironmentVariable("TUNNEL_ORIGIN_CERT", null);
+        _api?.Kill();
+        _api?.Dispose();
         _origin.Dispose();
+        Directory.Delete(_cloudflaredHome, recursive: true);
     }
 
     [Fact]
@@ -42,6 +53,41 @@ public sealed class PublicTunnelServiceTests : IDisposable
         Assert.Empty(_tunnel.PublishedSites);
         Assert.Equal(2, changes);
         await Assert.ThrowsAsync<HttpRequestException>(() => http.GetStringAsync(result.Url));
+    }
+
+    [Fact]
+    public async Task OwnDomainPublishRoutesTheZonesNameAndRefusesOneOutsideIt()
+    {
+        const string token = "test-token";
+        (_api, var apiBase) = LocalOrigin.StartStub("cloudflare-api", "--port", "0", "--token", token);
+        Environment.SetEnvironmentVariable("POODLE_CLOUDFLARE_API", apiBase);
+        Environment.SetEnvironmentVariable("POODLE_CLOUDFLARE_TOKEN", token);
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        var zone = await (await http.PostAsJsonAsync(apiBase + "/zones", new { name = "example.com" }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        string? loginUrl = null;
+
+        Assert.True((await _tunnel.ConnectCloudflareAsync(url => loginUrl = url)).Ok);
+        var result = await _tunnel.StartCustomDomainsAsync(_origin.Url,
+            [new NamedSite("shop.example.com", "shop.test"), new NamedSite("blog.example.org", "blog.test")]);
+
+        Assert.StartsWith("https://dash.cloudflare.com/", loginUrl);
+        Assert.True(result.Ok, result.Message);
+        Assert.Equal("https://shop.example.com", Assert.Single(result.Published).Url);
+        var refused = Assert.Single(result.Failed);
+        Assert.Equal(("blog.example.org", "wrong_zone"), (refused.Hostname, refused.Code));
+        Assert.True(_tunnel.IsRunning);
+        var records = await http.GetFromJsonAsync<JsonElement>(
+            $"{apiBase}/zones/{zone.GetProperty("result").GetProperty("id")}/dns_records?name=shop.example.com");
+        var cname = Assert.Single(records.GetProperty("result").EnumerateArray());
+        Assert.Equal("CNAME", cname.GetProperty("type").GetString());
+        Assert.Equal(_tunnel.NamedTunnelId + ".cfargotunnel.com", cname.GetProperty("content").GetString());
+        Assert.True(cname.GetProperty("proxied").GetBoolean());
+
+        await _tunnel.StopAsync();
+
+        Assert.False(_tunnel.IsRunning);
     }
 
     [Fact]
