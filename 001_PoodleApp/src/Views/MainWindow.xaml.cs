@@ -156,8 +156,8 @@ public partial class MainWindow : Window
 
     private void OnNavSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // The list follows CurrentPageKind too; only a pick that differs from it is a navigation.
-        if (NavList.SelectedValue is ViewModels.Page page && ViewModel is { } viewModel && page != viewModel.CurrentPageKind)
+        // Both lists, the rail and the bottom bar, follow CurrentPageKind too; only a pick that differs from it is a navigation.
+        if (((ListBox)sender).SelectedValue is ViewModels.Page page && ViewModel is { } viewModel && page != viewModel.CurrentPageKind)
             viewModel.NavigateCommand.Execute(page);
     }
 
