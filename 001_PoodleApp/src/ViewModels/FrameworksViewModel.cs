@@ -165,8 +165,8 @@ public sealed class FrameworksViewModel : ObservableObject
                 exitCode = _runner.LastExitCode;
             }
 
-            // The exit code is read from the shared runner after the stream ends; a missing code
-            // counts as failure.
+            // The shared runner's exit code is read after the stream ends, and Composer's run gives
+            // none when it fails; a missing code counts as failure.
             if (exitCode == 0 && Directory.Exists(target))
             {
                 CreatedPath = target;
