@@ -69,8 +69,8 @@ public sealed class PublicTunnelServiceTests : IDisposable
         string? loginUrl = null;
 
         Assert.True((await _tunnel.ConnectCloudflareAsync(url => loginUrl = url)).Ok);
-        var result = await _tunnel.StartCustomDomainsAsync(_origin.Url,
-            [new NamedSite("shop.example.com", "shop.test"), new NamedSite("blog.example.org", "blog.test")]);
+        NamedSite[] sites = [new("shop.example.com", "shop.test"), new("blog.example.org", "blog.test")];
+        var result = await _tunnel.StartCustomDomainsAsync(_origin.Url, sites);
 
         Assert.StartsWith("https://dash.cloudflare.com/", loginUrl);
         Assert.True(result.Ok, result.Message);
@@ -88,6 +88,12 @@ public sealed class PublicTunnelServiceTests : IDisposable
         await _tunnel.StopAsync();
 
         Assert.False(_tunnel.IsRunning);
+        // The next start meets the stray name the first one left under the zone.
+        var again = await _tunnel.StartCustomDomainsAsync(_origin.Url, sites);
+        Assert.Equal("https://shop.example.com", Assert.Single(again.Published).Url);
+        var stray = Assert.Single(again.Failed);
+        Assert.Equal(("blog.example.org", "wrong_zone"), (stray.Hostname, stray.Code));
+        await _tunnel.StopAsync();
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Poodle.Core.Abstractions;
+using Poodle.Core.Data;
 using Poodle.Core.Models;
 using Poodle.Core.Native;
 using Poodle.Core.Services;
@@ -30,19 +31,20 @@ public sealed class ServiceLifecycleTests : IAsyncLifetime
         _store.Current.AutoResolvePortConflicts = false;
     }
 
-    private ServiceOrchestrator Orchestrator()
+    private ServiceOrchestrator Orchestrator(ISettingsStore? settings = null)
     {
+        var store = settings ?? _store;
         var scanner = new PortScanner();
         var elevator = new Elevator();
-        var defs = StackLocator.BuildDefinitions(_store.Current);
+        var defs = StackLocator.BuildDefinitions(store.Current);
         return _orchestrator = new ServiceOrchestrator(new List<IServiceController>
         {
-            new ApacheController(defs[0], scanner, _monitor, _job, _store, elevator, new VirtualHostManager(_store, elevator)),
-            new MySqlController(defs[1], scanner, _monitor, _job, _store, elevator),
-            new FileZillaController(defs[2], scanner, _monitor, _job, _store, elevator),
-            new TomcatController(defs[3], scanner, _monitor, _job, _store, elevator),
-            new MailpitController(defs[4], scanner, _monitor, _job, _store, elevator),
-            new RedisController(defs[5], scanner, _monitor, _job, _store, elevator),
+            new ApacheController(defs[0], scanner, _monitor, _job, store, elevator, new VirtualHostManager(store, elevator)),
+            new MySqlController(defs[1], scanner, _monitor, _job, store, elevator),
+            new FileZillaController(defs[2], scanner, _monitor, _job, store, elevator),
+            new TomcatController(defs[3], scanner, _monitor, _job, store, elevator),
+            new MailpitController(defs[4], scanner, _monitor, _job, store, elevator),
+            new RedisController(defs[5], scanner, _monitor, _job, store, elevator),
         });
     }
 
@@ -114,6 +116,33 @@ public sealed class ServiceLifecycleTests : IAsyncLifetime
 
         Assert.Null(await orchestrator.StartWithDependenciesAsync(ServiceKind.Redis));
         Assert.Equal("+PONG", await PingAsync(_store.Current.RedisPort));
+    }
+
+    [Fact]
+    public async Task ApacheFoundAfterTheSavedSettingsLoadTakesANewSite()
+    {
+        var apache = Path.Combine(_stack, "apache", "httpd-2.4.62", "Apache24");
+        Directory.CreateDirectory(Path.Combine(apache, "bin"));
+        Directory.CreateDirectory(Path.Combine(apache, "conf", "extra"));
+        File.WriteAllText(Path.Combine(apache, "bin", "httpd.exe"), "");
+        File.WriteAllText(Path.Combine(apache, "conf", "httpd.conf"), "Listen 80\n");
+        await using var database = new PoodleDatabase(Path.Combine(_stack, "poodle.db"));
+        await database.InitializeAsync();
+        await using (var earlier = new SettingsStore(database))
+        {
+            earlier.Current.StackRoot = _stack;
+            earlier.SaveNow();
+        }
+
+        // Built as App.BuildContainer builds it, before the saved settings load.
+        await using var store = new SettingsStore(database);
+        var orchestrator = Orchestrator(store);
+        await store.LoadAsync();
+        orchestrator.Reconfigure(store.Current);
+        var site = Directory.CreateDirectory(Path.Combine(_stack, "www", "shop")).FullName;
+
+        Assert.True(await new VirtualHostManager(store, new Elevator()).AddAsync(new VirtualHost("shop.test", site, HostsEntry: false)));
+        Assert.Contains("ServerName shop.test", File.ReadAllText(Path.Combine(apache, "conf", "extra", "httpd-vhosts.conf")));
     }
 
     private static int FreePort()

@@ -19,7 +19,7 @@ public sealed class StackLocatorTests : IDisposable
         File.WriteAllText(Path.Combine(_stack, "redis", "redis-server.exe"), "");
         var settings = new PoodleSettings { StackRoot = _stack, DatabaseProvider = "postgresql", MySqlPort = 5433 };
 
-        var defs = StackLocator.BuildDefinitions(settings);
+        var defs = StackLocator.BuildDefinitions(settings, initial: false);
 
         Assert.Equal(Enum.GetValues<ServiceKind>(), defs.Select(d => d.Kind));
         var web = defs[0];

@@ -11,17 +11,21 @@ namespace Poodle.Core.Services;
 public static class StackLocator
 {
     /// <summary>In the order the App hands them to the controllers: Apache, MySQL, FileZilla, Tomcat, Mailpit, Redis.</summary>
-    public static IReadOnlyList<ServiceDefinition> BuildDefinitions(PoodleSettings settings, bool discover = true)
+    /// <param name="initial">The App's first build, made on the defaults before the saved settings
+    /// replace them: what it finds is not written into settings about to be dropped, and each
+    /// later build (<see cref="ServiceOrchestrator.Reconfigure"/>) writes it into the loaded ones.</param>
+    public static IReadOnlyList<ServiceDefinition> BuildDefinitions(PoodleSettings settings, bool initial = true)
     {
         var root = PoodlePaths.StackRoot(settings);
+        var writeBack = !initial;
         return
         [
-            WebServer(settings, root, discover),
-            Database(settings, root, discover),
-            FileServer(settings, root, discover),
-            JavaServer(settings, root, discover),
-            MailServer(settings, root, discover),
-            CacheServer(settings, root, discover),
+            WebServer(settings, root, writeBack),
+            Database(settings, root, writeBack),
+            FileServer(settings, root, writeBack),
+            JavaServer(settings, root, writeBack),
+            MailServer(settings, root, writeBack),
+            CacheServer(settings, root, writeBack),
         ];
     }
 
@@ -43,14 +47,14 @@ public static class StackLocator
         return null;
     }
 
-    private static ServiceDefinition WebServer(PoodleSettings s, string root, bool discover)
+    private static ServiceDefinition WebServer(PoodleSettings s, string root, bool writeBack)
     {
         var slot = Slot(s, ServiceKind.Apache) with { Port = s.ApachePort, SecondaryPort = s.ApacheSslPort };
         switch (slot.ProviderId)
         {
             case "nginx":
             {
-                var exe = Locate(s.NginxPath, root, "nginx", "nginx.exe", discover, found => s.NginxPath = found);
+                var exe = Locate(s.NginxPath, root, "nginx", "nginx.exe", writeBack, found => s.NginxPath = found);
                 var home = Folder(exe);
                 return slot with
                 {
@@ -60,7 +64,7 @@ public static class StackLocator
             }
             case "caddy":
             {
-                var exe = Locate(s.CaddyPath, root, "caddy", "caddy.exe", discover, found => s.CaddyPath = found);
+                var exe = Locate(s.CaddyPath, root, "caddy", "caddy.exe", writeBack, found => s.CaddyPath = found);
                 var home = Folder(exe);
                 return slot with
                 {
@@ -70,7 +74,7 @@ public static class StackLocator
             }
             default:
             {
-                var exe = Locate(s.ApachePath, root, "apache", Path.Combine("bin", "httpd.exe"), discover, found => s.ApachePath = found);
+                var exe = Locate(s.ApachePath, root, "apache", Path.Combine("bin", "httpd.exe"), writeBack, found => s.ApachePath = found);
                 var home = Parent(exe);
                 return slot with
                 {
@@ -81,30 +85,30 @@ public static class StackLocator
         }
     }
 
-    private static ServiceDefinition Database(PoodleSettings s, string root, bool discover)
+    private static ServiceDefinition Database(PoodleSettings s, string root, bool writeBack)
     {
         var slot = Slot(s, ServiceKind.MySql) with { Port = s.MySqlPort };
         var (exe, process, config) = slot.ProviderId switch
         {
-            "postgresql" => (Locate(s.PostgresPath, root, "pgsql", Path.Combine("bin", "postgres.exe"), discover, found => s.PostgresPath = found),
+            "postgresql" => (Locate(s.PostgresPath, root, "pgsql", Path.Combine("bin", "postgres.exe"), writeBack, found => s.PostgresPath = found),
                 "postgres", Path.Combine("data", "postgresql.conf")),
             // mysql_install_db writes the server's my.ini into the data folder it creates.
-            "mariadb" => (Locate(s.MariaDbPath, root, "mariadb", Path.Combine("bin", "mysqld.exe"), discover, found => s.MariaDbPath = found),
+            "mariadb" => (Locate(s.MariaDbPath, root, "mariadb", Path.Combine("bin", "mysqld.exe"), writeBack, found => s.MariaDbPath = found),
                 "mysqld", Path.Combine("data", "my.ini")),
-            _ => (Locate(s.MySqlPath, root, "mysql", Path.Combine("bin", "mysqld.exe"), discover, found => s.MySqlPath = found),
+            _ => (Locate(s.MySqlPath, root, "mysql", Path.Combine("bin", "mysqld.exe"), writeBack, found => s.MySqlPath = found),
                 "mysqld", "my.ini"),
         };
         var home = Parent(exe);
         return slot with { ExecutablePath = exe, WorkingDirectory = home, ProcessName = process, ConfigPath = Path.Combine(home, config) };
     }
 
-    private static ServiceDefinition FileServer(PoodleSettings s, string root, bool discover)
+    private static ServiceDefinition FileServer(PoodleSettings s, string root, bool writeBack)
     {
-        var exe = Locate(s.FileZillaPath, root, "filezilla", "filezilla-server.exe", discover, found => s.FileZillaPath = found);
+        var exe = Locate(s.FileZillaPath, root, "filezilla", "filezilla-server.exe", writeBack, found => s.FileZillaPath = found);
         // The 0.9 generation's program has another name; it is looked for when 1.x is not there.
         if (!File.Exists(exe) && string.IsNullOrWhiteSpace(s.FileZillaPath))
         {
-            var legacy = Locate(s.FileZillaPath, root, "filezilla", "FileZilla Server.exe", discover, found => s.FileZillaPath = found);
+            var legacy = Locate(s.FileZillaPath, root, "filezilla", "FileZilla Server.exe", writeBack, found => s.FileZillaPath = found);
             if (File.Exists(legacy)) exe = legacy;
         }
         // The config path stays empty: FileZillaController knows where each generation keeps it.
@@ -115,16 +119,16 @@ public static class StackLocator
         };
     }
 
-    private static ServiceDefinition JavaServer(PoodleSettings s, string root, bool discover)
+    private static ServiceDefinition JavaServer(PoodleSettings s, string root, bool writeBack)
     {
         var slot = Slot(s, ServiceKind.Tomcat) with { Port = s.TomcatPort, SecondaryPort = s.TomcatShutdownPort, ProcessName = "java" };
         if (slot.ProviderId == "jetty")
         {
-            var jar = Locate(s.JettyHome, root, "jetty", "start.jar", discover, found => s.JettyHome = Folder(found));
+            var jar = Locate(s.JettyHome, root, "jetty", "start.jar", writeBack, found => s.JettyHome = Folder(found));
             // Jetty's base (logs, webapps) sits apart from the download, inside it.
             return slot with { ExecutablePath = jar, WorkingDirectory = Path.Combine(Folder(jar), "base") };
         }
-        var launcher = Locate(s.TomcatPath, root, "tomcat", Path.Combine("bin", "catalina.bat"), discover, found => s.TomcatPath = Parent(found));
+        var launcher = Locate(s.TomcatPath, root, "tomcat", Path.Combine("bin", "catalina.bat"), writeBack, found => s.TomcatPath = Parent(found));
         var home = Parent(launcher);
         return slot with
         {
@@ -133,23 +137,23 @@ public static class StackLocator
         };
     }
 
-    private static ServiceDefinition MailServer(PoodleSettings s, string root, bool discover)
+    private static ServiceDefinition MailServer(PoodleSettings s, string root, bool writeBack)
     {
         var slot = Slot(s, ServiceKind.Mailpit) with { Port = s.MailpitSmtpPort, SecondaryPort = s.MailpitWebPort };
         var (exe, process) = slot.ProviderId switch
         {
-            "smtp4dev" => (Locate(s.Smtp4DevPath, root, "smtp4dev", "Rnwood.Smtp4dev.exe", discover, found => s.Smtp4DevPath = found), "Rnwood.Smtp4dev"),
-            "mailhog" => (Locate(s.MailHogPath, root, "mailhog", "MailHog.exe", discover, found => s.MailHogPath = found), "MailHog"),
+            "smtp4dev" => (Locate(s.Smtp4DevPath, root, "smtp4dev", "Rnwood.Smtp4dev.exe", writeBack, found => s.Smtp4DevPath = found), "Rnwood.Smtp4dev"),
+            "mailhog" => (Locate(s.MailHogPath, root, "mailhog", "MailHog.exe", writeBack, found => s.MailHogPath = found), "MailHog"),
             // MailDev is a node script; node is the process that runs.
-            "maildev" => (Locate(s.MailDevPath, root, "maildev", Path.Combine("bin", "maildev.js"), discover, found => s.MailDevPath = found), "node"),
-            _ => (Locate(s.MailpitPath, root, "mailpit", "mailpit.exe", discover, found => s.MailpitPath = found), "mailpit"),
+            "maildev" => (Locate(s.MailDevPath, root, "maildev", Path.Combine("bin", "maildev.js"), writeBack, found => s.MailDevPath = found), "node"),
+            _ => (Locate(s.MailpitPath, root, "mailpit", "mailpit.exe", writeBack, found => s.MailpitPath = found), "mailpit"),
         };
         return slot with { ExecutablePath = exe, WorkingDirectory = Folder(exe), ProcessName = process };
     }
 
-    private static ServiceDefinition CacheServer(PoodleSettings s, string root, bool discover)
+    private static ServiceDefinition CacheServer(PoodleSettings s, string root, bool writeBack)
     {
-        var exe = Locate(s.RedisPath, root, "redis", "redis-server.exe", discover, found => s.RedisPath = Folder(found));
+        var exe = Locate(s.RedisPath, root, "redis", "redis-server.exe", writeBack, found => s.RedisPath = Folder(found));
         var home = Folder(exe);
         return Slot(s, ServiceKind.Redis) with
         {
@@ -169,10 +173,10 @@ public static class StackLocator
     /// <summary>
     /// The program for a slot: the configured file, or the program inside a configured folder;
     /// with nothing configured, the one found under <paramref name="folder"/> of the stack or on
-    /// PATH, remembered through <paramref name="remember"/> only with <paramref name="discover"/>.
+    /// PATH, remembered through <paramref name="remember"/> only with <paramref name="writeBack"/>.
     /// When nothing is found, the stack's usual place, where it would be once installed.
     /// </summary>
-    private static string Locate(string configured, string root, string folder, string relative, bool discover,
+    private static string Locate(string configured, string root, string folder, string relative, bool writeBack,
         Action<string> remember)
     {
         var name = Path.GetFileName(relative);
@@ -185,7 +189,7 @@ public static class StackLocator
         var home = Path.Combine(root, folder);
         if ((Find(home, relative, name) ?? FindOnPath(name)) is { } found)
         {
-            if (discover) remember(found);
+            if (writeBack) remember(found);
             return found;
         }
         return Path.Combine(home, relative);
