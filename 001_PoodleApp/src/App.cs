@@ -552,10 +552,10 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// async void: the first await returns control to WPF, so the teardown after it can still be
-    /// running while the process exits.
+    /// The teardown runs to completion before OnExit returns, each asynchronous step waited on
+    /// from the thread pool so it does not depend on the dispatcher.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         try
         {
@@ -567,19 +567,19 @@ public partial class App : Application
                 try { _provider.GetRequiredService<InstallTelemetryService>().StopPresence(); } catch { }
                 // The settings store is disposed first among the services so pending writes go out
                 // before the database and the job object below are torn down.
-                await _provider.GetRequiredService<SettingsStore>().DisposeAsync();
+                Task.Run(async () => await _provider.GetRequiredService<SettingsStore>().DisposeAsync()).GetAwaiter().GetResult();
                 // The monitor is disposed through IAsyncDisposable by cast, so this line assumes
                 // the registered IProcessMonitor implementation supports async disposal; a
                 // different implementation would throw here and skip the rest of the teardown up
                 // to the log shutdown.
-                await ((IAsyncDisposable)_provider.GetRequiredService<IProcessMonitor>()).DisposeAsync();
-                await _provider.GetRequiredService<PoodleDatabase>().DisposeAsync();
+                Task.Run(async () => await ((IAsyncDisposable)_provider.GetRequiredService<IProcessMonitor>()).DisposeAsync()).GetAwaiter().GetResult();
+                Task.Run(async () => await _provider.GetRequiredService<PoodleDatabase>().DisposeAsync()).GetAwaiter().GetResult();
                 _provider.GetRequiredService<ArtisanServer>().Dispose();
                 _provider.GetRequiredService<SiteFeed>().Dispose();
                 _provider.GetRequiredService<JobObject>().Dispose();
-                await _provider.DisposeAsync();
+                Task.Run(async () => await _provider.DisposeAsync()).GetAwaiter().GetResult();
             }
-            await PoodleLog.ShutdownAsync();
+            Task.Run(async () => await PoodleLog.ShutdownAsync()).GetAwaiter().GetResult();
         }
         catch { }
         finally
