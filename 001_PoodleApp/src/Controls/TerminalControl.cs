@@ -1004,7 +1004,7 @@ public sealed class TerminalControl : FrameworkElement
     protected override void OnMouseUp(MouseButtonEventArgs e)
     {
         base.OnMouseUp(e);
-        if (MouseReport(e.ChangedButton, e.GetPosition(this), false, e)) return;
+        if (!_selecting && MouseReport(e.ChangedButton, e.GetPosition(this), false, e)) return;
         if (!_selecting) return;
         _selecting = false;
         ReleaseMouseCapture();
@@ -1079,10 +1079,14 @@ public sealed class TerminalControl : FrameworkElement
         };
         if (code < 0) return false;
 
-        var (row, col) = CellAt(p);
+        // The half-cell shift turns CellAt's boundary rounding into the cell under the pointer.
+        var (row, col) = CellAt(new Point(p.X - _cellW / 2, p.Y));
         int screenRow;
         lock (_session.Screen.SyncRoot)
+        {
             screenRow = row - (_session.Screen.ScrollbackCount - _offset);
+            col = Math.Min(col, _session.Screen.Cols - 1);
+        }
         // SGR reports use M for press and m for release, so the program can tell which button was
         // let go.
         _session.Write($"\u001b[<{code};{Math.Max(1, col + 1)};{screenRow + 1}{(pressed ? 'M' : 'm')}");
