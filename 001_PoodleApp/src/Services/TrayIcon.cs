@@ -80,7 +80,7 @@ public sealed class TrayIcon : IDisposable
             {
                 // Gives up after 15 failed ticks, about 30 seconds at 2-second intervals; a later
                 // TaskbarCreated can still add the icon.
-                if (TryAdd() || ++_retries >= 15)
+                if (_added || TryAdd() || ++_retries >= 15)
                 {
                     _retry?.Stop();
                     if (!_added)
