@@ -198,6 +198,7 @@ public sealed class MonitorViewModel : ObservableObject, ILazyPage
             var before = await SiteBooster.MeasureAsync(Origin(card.Host), card.ServerName).ConfigureAwait(true);
 
             var applied = new List<string>();
+            string? laravelFailed = null;
             var rows = BoostRows.Select(r => r.Item).ToList();
 
             if (php is not null)
@@ -231,7 +232,7 @@ public sealed class MonitorViewModel : ObservableObject, ILazyPage
                 else
                 {
                     // Only the last line of the artisan output is shown after the message.
-                    BoostMessage = Localized("Str.Boost.LaravelFailed", "php artisan optimize failed: ") + output.Split('\n').LastOrDefault();
+                    laravelFailed = Localized("Str.Boost.LaravelFailed", "php artisan optimize failed: ") + output.Split('\n').LastOrDefault();
                 }
             }
 
@@ -244,6 +245,10 @@ public sealed class MonitorViewModel : ObservableObject, ILazyPage
             // Rows are reloaded after the changes so the panel shows the new on/off state.
             LoadBoostRows();
             ShowResult(before, after, applied.Count);
+            if (laravelFailed is not null)
+            {
+                BoostMessage = laravelFailed;
+            }
         }
         finally
         {
