@@ -463,10 +463,13 @@ public sealed class DatabasesViewModel : ObservableObject, ILazyPage
             return;
         }
 
-        TryCopy(_admin.EnvSnippet(database, user, password));
-        // This appends to the message RunAsync stored from the user creation, so both are shown.
-        Status = (Status ?? string.Empty) + " " + Text("Str.Db.EnvCopied", "The .env lines are on the clipboard.");
-        UserFor = null;
+        // When the clipboard refuses the text, the form stays open so the password can still be read.
+        if (TryCopy(_admin.EnvSnippet(database, user, password)))
+        {
+            // This appends to the message RunAsync stored from the user creation, so both are shown.
+            Status = (Status ?? string.Empty) + " " + Text("Str.Db.EnvCopied", "The .env lines are on the clipboard.");
+            UserFor = null;
+        }
     }
 
     private void CopyEnv(DatabaseRow? row)
