@@ -1705,6 +1705,7 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
             // (PHP 7.2, no JIT) returns false - left Off instead of failing.
             var applied = new System.Collections.Generic.List<string>();
             bool phpChanged = false;
+            var iniBackup = new System.Collections.Generic.Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
             PublicBoostMessage = Localized("Str.Boost.Tuning", "Tuning PHP…");
             // Sites that share a php.ini are tuned once. The key is an empty string for sites with
             // no PHP, and those are skipped.
@@ -1719,6 +1720,12 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
                 var items = Poodle.Core.Services.SiteBooster.Inspect(php, group.First());
                 try
                 {
+                    // A copy of the ini file is kept, so it can be put back if Apache will not start.
+                    if (php.IniPath is { Length: > 0 } iniPath && !iniBackup.ContainsKey(iniPath) && SystemIO.File.Exists(iniPath))
+                    {
+                        iniBackup[iniPath] = SystemIO.File.ReadAllBytes(iniPath);
+                    }
+
                     // Run off the UI thread. The results from all ini files are combined, so a
                     // single changed file is enough to restart.
                     phpChanged |= await System.Threading.Tasks.Task.Run(() => Poodle.Core.Services.SiteBooster.ApplyPhp(php, items, applied)).ConfigureAwait(true);
@@ -1760,8 +1767,14 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
                         _settings.Current.PublicSpeedBoost = false;
                         _settings.Save();
                         _tunnel.FastOrigin = false;
-                        await apache.RestartAsync().ConfigureAwait(true);
                     }
+
+                    foreach (var (iniPath, bytes) in iniBackup)
+                    {
+                        SystemIO.File.WriteAllBytes(iniPath, bytes);
+                    }
+
+                    await apache.RestartAsync().ConfigureAwait(true);
 
                     PublicBoostMessage = Localized("Str.PublicBoost.RolledBack", "Apache did not start with the faster settings, so they were taken back and Apache runs as before. The details are in poodle.log.");
                     LoadPublicBoostRows();
