@@ -736,7 +736,18 @@ public sealed class SettingsViewModel : ObservableObject, ILazyPage
         await SyncHttpsAsync().ConfigureAwait(true);
     }
 
-    private Task TurnOffHttpsAsync() => SyncHttpsAsync();
+    private async Task TurnOffHttpsAsync()
+    {
+        // The turn-off button also clears the saved preference when it is on.
+        if (S.HttpsEnabled)
+        {
+            S.HttpsEnabled = false;
+            Commit();
+            OnPropertyChanged(nameof(HttpsEnabled));
+        }
+
+        await SyncHttpsAsync().ConfigureAwait(true);
+    }
 
     private async Task SyncHttpsAsync()
     {
