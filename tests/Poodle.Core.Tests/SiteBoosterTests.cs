@@ -44,6 +44,18 @@ public sealed class SiteBoosterTests : IDisposable
     }
 
     [Fact]
+    public void DatabasePoolGivenInBytesIsRaisedAndTheNextLineKept()
+    {
+        var ini = Path.Combine(_root, "my.ini");
+        // 128 MB in bytes; the next line's first letter is not a unit.
+        File.WriteAllText(ini, "[mysqld]\ninnodb_buffer_pool_size=134217728\nmax_connections=100\n");
+
+        Assert.False(DatabaseBoost.IsOn(ini));
+        Assert.True(DatabaseBoost.Apply(ini));
+        Assert.Equal($"[mysqld]\ninnodb_buffer_pool_size={MachinePower.InnoDbPoolMb}M\nmax_connections=100\n", File.ReadAllText(ini));
+    }
+
+    [Fact]
     public void WithoutPhpNothingCanBeTurnedOn()
     {
         var items = SiteBooster.Inspect(null, new VirtualHost("plain.poodle", _root));

@@ -24,7 +24,7 @@ public static class DatabaseBoost
     {
         // Only the first uncommented occurrence counts, in any section; dashes and underscores are
         // both accepted, as MariaDB does. No suffix means bytes.
-        var m = Regex.Match(ini, @"(?im)^[ \t]*innodb[_-]buffer[_-]pool[_-]size[ \t]*=[ \t]*(\d+)\s*([kmg]?)");
+        var m = Regex.Match(ini, @"(?im)^[ \t]*innodb[_-]buffer[_-]pool[_-]size[ \t]*=[ \t]*(\d+)[ \t]*([kmg]?)");
         if (!m.Success) return null;
         var n = long.Parse(m.Groups[1].Value);
         var unit = m.Groups[2].Value.ToLowerInvariant();
