@@ -137,15 +137,20 @@ public sealed partial class FileZillaController : ServiceControllerBase
             var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(8);
             // Polls every 100 ms for up to 8 seconds. Stops as soon as the file appears or the
             // process exits on its own.
-            while (!File.Exists(ConfigFile) && !process.HasExited && DateTime.UtcNow < deadline)
-                await Task.Delay(100, ct).ConfigureAwait(false);
-
-            if (!process.HasExited)
+            try
             {
-                // The server is only wanted for writing its config, so it is killed with its whole
-                // tree once the file exists or time runs out.
-                try { process.Kill(entireProcessTree: true); } catch { }
-                try { await process.WaitForExitAsync(ct).ConfigureAwait(false); } catch { }
+                while (!File.Exists(ConfigFile) && !process.HasExited && DateTime.UtcNow < deadline)
+                    await Task.Delay(100, ct).ConfigureAwait(false);
+            }
+            finally
+            {
+                if (!process.HasExited)
+                {
+                    // The server is only wanted for writing its config, so it is killed with its whole
+                    // tree once the file exists, time runs out or the wait is cancelled.
+                    try { process.Kill(entireProcessTree: true); } catch { }
+                    try { await process.WaitForExitAsync(ct).ConfigureAwait(false); } catch { }
+                }
             }
 
             if (!File.Exists(ConfigFile))
