@@ -38,10 +38,14 @@ public sealed class FrameworkDetectorTests : IDisposable
         Assert.False(root.IsRecommended);
     }
 
-    [Fact]
-    public void PlainPhpFolderIsServedAsItIs()
+    [Theory]
+    [InlineData(null)]
+    // A manifest for asset tooling alone names no framework, so the PHP entry page still decides.
+    [InlineData("{\"devDependencies\": {\"vite\": \"^5.0.0\"}}")]
+    public void PlainPhpFolderIsServedAsItIs(string? packageJson)
     {
         Touch("index.php");
+        if (packageJson is not null) File.WriteAllText(Path.Combine(_project, "package.json"), packageJson);
 
         var info = FrameworkDetector.Identify(_project);
         var candidate = Assert.Single(DocumentRootChooser.Candidates(_project, info));

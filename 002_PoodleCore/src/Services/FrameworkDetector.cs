@@ -183,6 +183,7 @@ public static class FrameworkDetector
                     ? null
                     : $"Serving {Path.GetRelativePath(folder, outputRoot)}\\ - the folder with index.html.");
 
+        if (FindEntryRoot(folder, new[] { "public", "web", "webroot", "www", "html" }, preferPhp: true) != null) return null;
         return new FrameworkInfo("node", "Node.js", folder,
             Note: "No browser entry page was found. Run the project's build/dev command first.",
             ServedByApache: false);
