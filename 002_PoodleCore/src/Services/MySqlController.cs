@@ -208,6 +208,17 @@ public sealed class MySqlController : ServiceControllerBase
 
             await client.ConnectAsync("127.0.0.1", Definition.Port, timeout.Token).ConfigureAwait(false);
 
+            // PostgreSQL waits for the client to speak first. An SSLRequest is answered
+            // with a single 'S' or 'N', which proves it is speaking PostgreSQL.
+            if (IsPostgres)
+            {
+                var sslRequest = new byte[] { 0, 0, 0, 8, 0x04, 0xD2, 0x16, 0x2F };
+                await client.GetStream().WriteAsync(sslRequest, timeout.Token).ConfigureAwait(false);
+                var reply = new byte[1];
+                var got = await client.GetStream().ReadAsync(reply, timeout.Token).ConfigureAwait(false);
+                return got == 1 && (reply[0] == (byte)'S' || reply[0] == (byte)'N');
+            }
+
             // The server's first packet is its handshake. Reading more than 4 bytes proves
             // it is speaking MySQL rather than holding the socket.
             var buffer = new byte[16];
