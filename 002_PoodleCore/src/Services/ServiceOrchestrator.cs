@@ -296,7 +296,7 @@ public sealed class ServiceOrchestrator
         }
 
         var results = await Task.WhenAll(
-            running.Select(s => s.StartAsync(ct))).ConfigureAwait(false);
+            running.Select(s => StartShared(s, ct))).ConfigureAwait(false);
         for (var i = 0; i < running.Length; i++)
         {
             if (results[i] is null)
