@@ -229,7 +229,7 @@ public sealed class SiteFeed : IDisposable
         {
             return (false, Array.Empty<T>(), $"{endpoint}: timed out");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             Core.Logging.PoodleLog.Info($"Notification endpoint {endpoint}: {ex.Message}");
             return (false, Array.Empty<T>(), $"{endpoint}: {ex.Message}");
