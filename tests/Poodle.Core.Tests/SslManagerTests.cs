@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using Poodle.Core.Models;
 using Poodle.Core.Services;
 
@@ -49,5 +50,24 @@ public sealed class SslManagerTests : IDisposable
         Assert.True(disabled.Ok, disabled.Message);
         Assert.False(SslManager.IsApacheSslWired(_apache));
         Assert.StartsWith(HttpdConf, File.ReadAllText(conf).Replace("\r\n", "\n"));
+    }
+
+    [Fact]
+    public async Task ANewAuthorityReissuesTheSiteCertificateStillInDate()
+    {
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_apache, "conf")).FullName, "httpd.conf"), HttpdConf);
+        var ssl = new SslManager(new TestSettingsStore(new PoodleSettings { ApachePath = Path.Combine(_apache, "bin", "httpd.exe") }));
+        Assert.True((await ssl.EnableAsync(["shop.poodle"], trust: false)).Ok);
+        // With the authority's files gone, the next enable makes a new authority.
+        foreach (var file in Directory.GetFiles(_apache, "poodle-ca.*", SearchOption.AllDirectories)) File.Delete(file);
+
+        Assert.True((await ssl.EnableAsync(["shop.poodle"], trust: false)).Ok);
+
+        var files = SslManager.FindCertificate(new PoodleSettings { ApachePath = Path.Combine(_apache, "bin", "httpd.exe") })!;
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(X509CertificateLoader.LoadCertificateFromFile(files.Authority!));
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        Assert.True(chain.Build(X509CertificateLoader.LoadCertificateFromFile(files.Certificate)));
     }
 }

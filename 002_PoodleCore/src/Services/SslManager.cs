@@ -443,9 +443,6 @@ public sealed partial class SslManager
             actions.Add("The local authority had expired, so a new one was created.");
         }
 
-        // Nothing stops the site certificate being kept after a new authority is created.
-        // IssueSiteCertificateIfNeeded checks only freshness and names, not which issuer signed
-        // it.
         var caKey = RSA.Create(2048);
         var request = new CertificateRequest(
             CaSubject, caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -539,7 +536,8 @@ public sealed partial class SslManager
             // conditions decide it.
             var fresh = existing.NotAfter.ToUniversalTime() > DateTime.UtcNow.AddDays(14);
             var complete = wanted.All(name => Covers(covered, name));
-            if (fresh && complete) return;
+            // A certificate signed by an earlier authority is reissued under the current one.
+            if (fresh && complete && IsIssuedBy(existing, ca)) return;
         }
 
         var site = RSA.Create(2048);
@@ -589,6 +587,17 @@ public sealed partial class SslManager
         site.Dispose();
         // The count includes the six default names. For example, two extra hosts give "8 names".
         actions.Add($"Issued a certificate covering {wanted.Count} names.");
+    }
+
+    private static bool IsIssuedBy(X509Certificate2 certificate, X509Certificate2 issuer)
+    {
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(issuer);
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        return chain.Build(certificate)
+            && chain.ChainElements.Count > 1
+            && string.Equals(chain.ChainElements[1].Certificate.Thumbprint, issuer.Thumbprint, StringComparison.OrdinalIgnoreCase);
     }
 
     private static List<string> BuildNameList(IReadOnlyList<string> hostNames)
