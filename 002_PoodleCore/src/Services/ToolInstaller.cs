@@ -62,7 +62,10 @@ public sealed class ToolInstaller
             return new ToolState(managedPresent, null, false);
 
         var line = result.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .FirstOrDefault(l => l.Contains(tool.WingetId, StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Contains(tool.WingetId, StringComparer.OrdinalIgnoreCase));
+        if (line == null)
+            return new ToolState(managedPresent, null, false);
 
         var version = ExtractVersion(line, tool.WingetId);
 
