@@ -1038,10 +1038,14 @@ public sealed class TerminalControl : FrameworkElement
 
         if (reportMouse)
         {
-            var (row, col) = CellAt(e.GetPosition(this));
+            var p = e.GetPosition(this);
+            var (row, col) = CellAt(new Point(p.X - _cellW / 2, p.Y));
             int screenRow;
             lock (_session.Screen.SyncRoot)
+            {
                 screenRow = row - (_session.Screen.ScrollbackCount - _offset);
+                col = Math.Min(col, _session.Screen.Cols - 1);
+            }
             // Mouse reports send one wheel event per 3 lines, which is one per notch.
             for (int i = 0; i < Math.Max(1, lines / 3); i++)
                 _session.Write($"\u001b[<{(e.Delta > 0 ? 64 : 65)};{col + 1};{screenRow + 1}M");
