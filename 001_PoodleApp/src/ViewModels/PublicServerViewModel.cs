@@ -1815,6 +1815,7 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
             }
 
             // Laravel's own caches, per site.
+            string? laravelFailed = null;
             foreach (VirtualHost target in targets)
             {
                 var php = PhpFor(target);
@@ -1832,7 +1833,7 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
                     if (!ok)
                     {
                         // Only the last line of the command output is shown.
-                        PublicBoostMessage = Localized("Str.Boost.LaravelFailed", "php artisan optimize failed: ") + System.Linq.Enumerable.LastOrDefault(log.Split('\n'));
+                        laravelFailed = Localized("Str.Boost.LaravelFailed", "php artisan optimize failed: ") + System.Linq.Enumerable.LastOrDefault(log.Split('\n'));
                     }
                 }
             }
@@ -1866,6 +1867,10 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
             PublicBoostMessage = phpChanged || serverChanged || applied.Count > 0
                 ? Localized("Str.PublicBoost.Done", "Done. Static files are now cached for 7 days: after changing a CSS or JS file, give it a new name or add ?v=2 so visitors get the new one.")
                 : Localized("Str.Boost.Nothing", "Everything was already on. The speed now is the project's own code and database.");
+            if (laravelFailed is not null)
+            {
+                PublicBoostMessage = laravelFailed;
+            }
         }
         finally
         {
