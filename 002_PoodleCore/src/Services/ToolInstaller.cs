@@ -70,7 +70,7 @@ public sealed class ToolInstaller
         var version = ExtractVersion(line, tool.WingetId);
 
         // winget prints an Available column only when a newer version exists.
-        var updateAvailable = line != null && CountVersionColumns(line, tool.WingetId) >= 2;
+        var updateAvailable = CountVersionColumns(line, tool.WingetId) >= 2;
 
         // Reaching here means winget list matched the id, so the tool counts as installed even
         // when no managed folder holds it.
