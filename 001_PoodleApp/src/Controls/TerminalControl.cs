@@ -575,9 +575,9 @@ public sealed class TerminalControl : FrameworkElement
         int x = 0;
         while (x < count)
         {
-            var bg = Colors2(in cells[x], reverseVideo).Bg;
+            var bg = CellColors(in cells[x], reverseVideo).Bg;
             int start = x;
-            while (x < count && Colors2(in cells[x], reverseVideo).Bg == bg) x++;
+            while (x < count && CellColors(in cells[x], reverseVideo).Bg == bg) x++;
             if (bg != _bg)
                 dc.DrawRectangle(BrushOf(bg), null, new Rect(start * _cellW, 0, (x - start) * _cellW + 0.5, _cellH));
         }
@@ -596,13 +596,13 @@ public sealed class TerminalControl : FrameworkElement
             {
                 if ((cell.Flags & (CellFlags.Underline | CellFlags.DoubleUnderline | CellFlags.Strike)) != 0
                     && (cell.Flags & CellFlags.WideTail) == 0)
-                    DrawLines(dc, in cell, x, 1, Colors2(in cell, reverseVideo).Fg);
+                    DrawLines(dc, in cell, x, 1, CellColors(in cell, reverseVideo).Fg);
                 x++;
                 continue;
             }
 
             var face = Face(cell.Flags);
-            var fg = Colors2(in cell, reverseVideo).Fg;
+            var fg = CellColors(in cell, reverseVideo).Fg;
             int runStart = x;
             indices.Clear();
             widths.Clear();
@@ -618,7 +618,7 @@ public sealed class TerminalControl : FrameworkElement
                 // A run ends at a blank, a hidden cell, or a change of style or color. A space
                 // with the same style stays inside the run.
                 if (next.Rune == 0 || (next.Flags & CellFlags.Hidden) != 0 || !next.SameStyle(ref cell)
-                    || Colors2(in next, reverseVideo).Fg != fg)
+                    || CellColors(in next, reverseVideo).Fg != fg)
                     break;
                 // A wide character advances two cells. Its trailing half is also skipped at the
                 // top of the loop.
@@ -649,12 +649,12 @@ public sealed class TerminalControl : FrameworkElement
                 var other = cells[x];
                 int span = (other.Flags & CellFlags.Wide) != 0 ? 2 : 1;
                 var text = new FormattedText(char.ConvertFromUtf32(other.Rune), System.Globalization.CultureInfo.InvariantCulture,
-                    FlowDirection.LeftToRight, _fallbackTypeface, _fontSize, BrushOf(Colors2(in other, reverseVideo).Fg), _pixelsPerDip);
+                    FlowDirection.LeftToRight, _fallbackTypeface, _fontSize, BrushOf(CellColors(in other, reverseVideo).Fg), _pixelsPerDip);
                 // A negative inset (glyph wider than its cells) is clamped to 0, so the glyph
                 // starts at the cell edge and does not spill left.
                 double inset = (span * _cellW - text.Width) / 2;
                 dc.DrawText(text, new Point(x * _cellW + Math.Max(0, inset), Math.Max(0, _baseline - text.Baseline)));
-                DrawLines(dc, in other, x, span, Colors2(in other, reverseVideo).Fg);
+                DrawLines(dc, in other, x, span, CellColors(in other, reverseVideo).Fg);
                 x += span;
             }
         }
@@ -689,7 +689,7 @@ public sealed class TerminalControl : FrameworkElement
         _ => _regular,
     };
 
-    (Color Fg, Color Bg) Colors2(in Cell cell, bool reverseVideo)
+    (Color Fg, Color Bg) CellColors(in Cell cell, bool reverseVideo)
     {
         int fgCode = cell.Fg;
         // Bold brightens the eight basic colors.
