@@ -93,7 +93,6 @@ public sealed class CouponShape : FrameworkElement
             _ticketNotch = Notch;
         }
 
-        var ticket = _ticket;
         Pen? pen = null;
         if (Stroke != null)
         {
@@ -103,7 +102,7 @@ public sealed class CouponShape : FrameworkElement
             pen.Freeze();
         }
 
-        dc.DrawGeometry(Fill, pen, ticket);
+        dc.DrawGeometry(Fill, pen, _ticket);
     }
 
     private static T Frozen<T>(T freezable) where T : Freezable

@@ -213,8 +213,7 @@ public sealed class ThemeManager
         }
         // The hero title size lives in the design's own dictionary, so it joins the
         // snapshot and is scaled the same way as the named sizes.
-        object? heroTitle = _design?["Size.HeroTitle"];
-        if (heroTitle is double heroTitleSize)
+        if (_design?["Size.HeroTitle"] is double heroTitleSize)
         {
             snapshot.Add(("Size.HeroTitle", heroTitleSize));
         }
@@ -603,9 +602,8 @@ public sealed class ThemeManager
         }
 
         // Minimal and studio draw no surface shadow.
-        string flatDesign = Design.Key;
         // These checks come last, so no earlier branch can bring a shadow back for these designs.
-        if (flatDesign is "minimal" or "studio")
+        if (Design.Key is "minimal" or "studio")
         {
             shadow = Colors.Transparent;
         }
