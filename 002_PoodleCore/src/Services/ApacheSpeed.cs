@@ -148,7 +148,7 @@ public static class ApacheSpeed
             }
             if (!present)
             {
-                // _Core ships with commented-out Include lines; append at the end instead of editing one of those.
+                // The stock httpd.conf ships with commented-out Include lines; append at the end instead of editing one of those.
                 File.WriteAllText(conf, text.TrimEnd() + "\r\n\r\nIncludeOptional conf/extra/" + fileName + "\r\n",
                     new UTF8Encoding(false));
                 changed = true;
