@@ -43,9 +43,9 @@ public sealed class HttpsAutomation
             var reason = current.HttpsPausedReason ?? string.Empty;
             // Swap in the new reason and snapshot, taking back the previous ones.
             var previous = Interlocked.Exchange(ref _knownPause, reason);
-            var serveredOn = Interlocked.Exchange(ref _knownSettings, current);
+            var previousSettings = Interlocked.Exchange(ref _knownSettings, current);
             // Only warn for the same settings snapshot reporting a new, non-empty pause reason.
-            if (!ReferenceEquals(serveredOn, current)) return;
+            if (!ReferenceEquals(previousSettings, current)) return;
             // An empty reason, or the same reason reported again, shows nothing, so a repeated
             // save does not warn twice.
             if (reason.Length == 0 || string.Equals(previous, reason, StringComparison.Ordinal)) return;
