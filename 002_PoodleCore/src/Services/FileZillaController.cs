@@ -158,7 +158,7 @@ public sealed partial class FileZillaController : ServiceControllerBase
                 string error = string.Empty;
                 // Prefers stderr and falls back to stdout. A read failure leaves the message
                 // empty, and the config directory is reported instead.
-                try { var err = await stderr.ConfigureAwait(false); var e = await stdout.ConfigureAwait(false); error = string.IsNullOrWhiteSpace(err) ? e : err; } catch { }
+                try { var errText = await stderr.ConfigureAwait(false); var outText = await stdout.ConfigureAwait(false); error = string.IsNullOrWhiteSpace(errText) ? outText : errText; } catch { }
                 return new ServiceFailure(Kind, "FileZilla did not create settings.xml.", LogExcerpt: string.IsNullOrWhiteSpace(error) ? "Config directory: " + ConfigDirectory : error.Trim());
             }
 
@@ -215,7 +215,7 @@ public sealed partial class FileZillaController : ServiceControllerBase
         var modern = ModernFtpPort().Match(xml);
         // Tried first so the FTP listener inside ftp_server wins over any other listener, such as
         // the admin one on its own port.
-        if (modern.Success && int.TryParse(modern.Groups["port"].Value, out var freshPort)) return freshPort;
+        if (modern.Success && int.TryParse(modern.Groups["port"].Value, out var modernPort)) return modernPort;
 
         var modernListener = ListenerAttribute().Match(xml);
         if (modernListener.Success && int.TryParse(modernListener.Groups["port"].Value, out var listenerPort)) return listenerPort;
@@ -231,17 +231,17 @@ public sealed partial class FileZillaController : ServiceControllerBase
         var modern = ModernFtpPort().Match(xml);
         if (modern.Success)
         {
-            var pg = modern.Groups["port"];
+            var group = modern.Groups["port"];
             // Splices only the captured digits, so surrounding whitespace, attributes and the rest
             // of the file keep their exact bytes.
-            return xml[..pg.Index] + to + xml[(pg.Index + pg.Length)..];
+            return xml[..group.Index] + to + xml[(group.Index + group.Length)..];
         }
 
         var modernListener = ListenerAttribute().Match(xml);
         if (modernListener.Success)
         {
-            var mG = modernListener.Groups["port"];
-            return xml[..mG.Index] + to + xml[(mG.Index + mG.Length)..];
+            var group = modernListener.Groups["port"];
+            return xml[..group.Index] + to + xml[(group.Index + group.Length)..];
         }
 
         // 0.9: an element named "Listen Port" holding the port as its text
