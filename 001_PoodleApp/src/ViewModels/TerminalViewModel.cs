@@ -614,7 +614,7 @@ public sealed class TerminalViewModel : ObservableObject, IPageActivation
         /// <summary>Lines kept above the top of the screen. Applies to tabs opened afterwards.</summary>
         public int Scrollback
         {
-                get => _settings.Current.TerminalScrollback is >= 1000 and <= 100000 ? _settings.Current.TerminalScrollback : 10000;
+                get => _settings.Current.TerminalScrollback is >= 1000 and <= 100000 ? _settings.Current.TerminalScrollback : VtScreen.DefaultScrollback;
                 set { _settings.Current.TerminalScrollback = value; _settings.Save(); OnPropertyChanged(); }
         }
 

@@ -259,7 +259,7 @@ public sealed class PoodleSettings
     public bool TerminalCursorBlink { get; set; } = true;
 
     /// <summary>The terminal scrollback history size.</summary>
-    public int TerminalScrollback { get; set; } = 10000;
+    public int TerminalScrollback { get; set; } = Terminal.VtScreen.DefaultScrollback;
 
     /// <summary>The last-opened terminal tabs, one folder per line; empty opens one at the home folder.</summary>
     public string TerminalTabs { get; set; } = string.Empty;
