@@ -16,8 +16,7 @@ public static class ErrorDialogs
     public static void Suppress()
     {
         if (!OperatingSystem.IsWindows()) return;
-        const uint mode = SemFailCriticalErrors | SemNoGpFaultErrorBox | SemNoOpenFileErrorBox;
-        SetErrorMode(mode);
+        SetErrorMode(SemFailCriticalErrors | SemNoGpFaultErrorBox | SemNoOpenFileErrorBox);
         // The thread mode is separate and wins on this thread, so both are set.
         SetThreadErrorMode(SemFailCriticalErrors | SemNoOpenFileErrorBox, out _);
     }
