@@ -294,8 +294,8 @@ public sealed class MonitorViewModel : ObservableObject, ILazyPage
         {
             return;
         }
-        var artisan = BoostRows.FirstOrDefault(r => r.Key == "laravel_cache")?.Item.Detail;
-        if (artisan is null)
+        var project = BoostRows.FirstOrDefault(r => r.Key == "laravel_cache")?.Item.Detail;
+        if (project is null)
         {
             return;
         }
@@ -303,7 +303,7 @@ public sealed class MonitorViewModel : ObservableObject, ILazyPage
         try
         {
             // The true argument makes the same call clear the caches instead of building them.
-            var (ok, output) = await SiteBooster.LaravelCacheAsync(php, artisan, true).ConfigureAwait(true);
+            var (ok, output) = await SiteBooster.LaravelCacheAsync(php, project, true).ConfigureAwait(true);
             BoostMessage = ok
                 ? Localized("Str.Boost.Undone", "Laravel's caches were cleared (php artisan optimize:clear).")
                 : output;

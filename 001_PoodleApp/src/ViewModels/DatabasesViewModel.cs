@@ -250,12 +250,12 @@ public sealed class DatabasesViewModel : ObservableObject, ILazyPage
     {
         get
         {
-            var user = _all.Where(r => !r.IsSystem).ToArray();
-            var bytes = user.Sum(r => r.Info.SizeBytes);
+            var userDatabases = _all.Where(r => !r.IsSystem).ToArray();
+            var bytes = userDatabases.Sum(r => r.Info.SizeBytes);
             // SizeText is borrowed from a temporary DatabaseInfo so the total is formatted like a
             // single database's size. System databases are left out of both the count and the
             // total, even when they are shown.
-            return user.Length == 0 ? string.Empty : $"{user.Length} · {new DatabaseInfo(string.Empty, bytes, 0, false).SizeText}";
+            return userDatabases.Length == 0 ? string.Empty : $"{userDatabases.Length} · {new DatabaseInfo(string.Empty, bytes, 0, false).SizeText}";
         }
     }
 

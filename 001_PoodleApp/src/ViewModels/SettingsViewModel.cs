@@ -794,7 +794,7 @@ public sealed class SettingsViewModel : ObservableObject, ILazyPage
             StartupRegistration.Sync(value);
             // Not Commit(): that raises PropertyChanged with an empty name, which re-reads
             // every binding.
-            S_SaveNow();
+            SaveNow();
             OnPropertyChanged(nameof(StartWithWindows));
         }
     }
@@ -1327,7 +1327,7 @@ public sealed class SettingsViewModel : ObservableObject, ILazyPage
         _ => kind.ToString()
     };
 
-    private void S_SaveNow() => _store.SaveNow();
+    private void SaveNow() => _store.SaveNow();
     private string? _httpsMessage;
     private string? _knownHttpsPause;
 
@@ -1375,10 +1375,10 @@ public sealed class SettingsViewModel : ObservableObject, ILazyPage
     private bool _httpsBusy;
     private void Browse(object? target)
     {
-        var target2 = target as string;
+        var settingName = target as string;
         // These four targets are folders. Every other target opens a file dialog, and a target not
         // listed below is ignored after the dialog closes.
-        if (target2 is "ProjectRoots" or "StackRoot" or "PhpRoot" or "JavaHome")
+        if (settingName is "ProjectRoots" or "StackRoot" or "PhpRoot" or "JavaHome")
         {
             var folder = new Microsoft.Win32.OpenFolderDialog { Title = "Choose a folder" };
             if (folder.ShowDialog() != true)
@@ -1386,7 +1386,7 @@ public sealed class SettingsViewModel : ObservableObject, ILazyPage
                 return;
             }
 
-            switch (target2)
+            switch (settingName)
             {
                 case "ProjectRoots": ProjectRoots = folder.FolderName; break;
                 case "StackRoot": StackRoot = folder.FolderName; break;
@@ -1406,7 +1406,7 @@ public sealed class SettingsViewModel : ObservableObject, ILazyPage
             return;
         }
 
-        switch (target2)
+        switch (settingName)
         {
             case "ApachePath": ApachePath = file.FileName; break;
             case "MySqlPath": MySqlPath = file.FileName; break;

@@ -316,8 +316,8 @@ public sealed class VirtualHostsViewModel : ObservableObject, ILazyPage
             if (LanAccess.LocalAddress is null)
                 return "This machine is not on a network right now, so there is nothing to share it on.";
 
-            var names = ServerName.Trim();
-            if (names.Length < 3) return null;
+            var serverName = ServerName.Trim();
+            if (serverName.Length < 3) return null;
 
             var web = _orchestrator[ServiceKind.Apache].Definition;
             var https = AutoHttps;
@@ -325,7 +325,7 @@ public sealed class VirtualHostsViewModel : ObservableObject, ILazyPage
                 ? (web.SecondaryPort > 0 ? web.SecondaryPort : _settings.Current.ApacheSslPort)
                 : (web.Port > 0 ? web.Port : _settings.Current.ApachePort);
 
-            var urls = LanAccess.ShareUrls(names, port, https);
+            var urls = LanAccess.ShareUrls(serverName, port, https);
             return urls.Count == 0 ? null : $"On a phone, open:  {urls[0]}";
         }
     }
@@ -1713,18 +1713,18 @@ public sealed class VirtualHostsViewModel : ObservableObject, ILazyPage
         if (requirement is null) return null;
 
         // _tools.PhpFor is the PHP the project's commands will run under.
-        var runs = _tools.PhpFor(folder, out var _);
+        var commandPhp = _tools.PhpFor(folder, out var _);
 
         // Only the PHP the commands actually run under is checked. If none is found, a warning is
         // always produced.
-        if (runs is not null && requirement.IsSatisfiedBy(runs.FullVersion))
+        if (commandPhp is not null && requirement.IsSatisfiedBy(commandPhp.FullVersion))
             return null;
 
         var serving = _php.Active?.FullVersion ?? _settings.Current.ActivePhpVersion;
-        var has = string.Join(", ", _php.Versions.Select(v => v.Version));
+        var installedVersions = string.Join(", ", _php.Versions.Select(v => v.Version));
 
         return $"This project requires PHP {requirement.Required}. " +
-               $"Installed: {(has.Length == 0 ? "none" : has)}" +
+               $"Installed: {(installedVersions.Length == 0 ? "none" : installedVersions)}" +
                $"{(string.IsNullOrWhiteSpace(serving) ? string.Empty : $", currently {serving}")}.\r\n\r\n" +
                "Either add the version it wants:\r\n    tools\\add-php.ps1 -Version " + ShortBranch(requirement.Required) + "\r\n\r\n" +
                "Or lower what the project asks for, in the project folder:\r\n    composer require php:^8.2 --update-with-dependencies";
