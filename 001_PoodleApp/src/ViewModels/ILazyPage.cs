@@ -3,8 +3,7 @@ using System.Threading.Tasks;
 namespace Poodle.App.ViewModels;
 
 /// <summary>
-/// Contrato opt-in para páginas com carga cara deferida (P3 do plano
-/// ultra-fluorescent-treasure.md). O shell ativa via shimmer e chama
+/// Contrato opt-in para páginas com carga cara deferida. O shell ativa via shimmer e chama
 /// EnsureLoadedAsync exatamente uma vez por sessão. Idempotente por design —
 /// reentry enquanto IsLoading=true é no-op silencioso.
 /// </summary>

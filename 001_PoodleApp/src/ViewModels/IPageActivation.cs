@@ -2,7 +2,7 @@ namespace Poodle.App.ViewModels;
 
 /// <summary>
 /// Contrato opt-in para View Models que precisam saber quando ficam ativos /
-/// inativos no shell — gating de polling/timers/conexões pesadas (perf F2).
+/// inativos no shell — gating de polling/timers/conexões pesadas.
 ///
 /// O shell (<see cref="MainViewModel"/>) chama <see cref="OnShown"/> quando o
 /// ViewModel passa a ser o conteúdo do ContentControl (via SetCurrent) e
