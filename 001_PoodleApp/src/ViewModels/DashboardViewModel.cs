@@ -417,9 +417,8 @@ public sealed class MonitorViewModel : ObservableObject, ILazyPage
             // Tüm siteler aynı sunucu sürecinden; öyle olmayan bir host'un
             // kendi portu elimizde varsa onu kullanıyoruz.
             var sitePort = port > 0 ? port : c.Host.Port;
-            var serverName = c.ServerName;
             return new MonitoredSite(
-                serverName,
+                c.ServerName,
                 $"http://127.0.0.1:{(sitePort > 0 ? sitePort : 80)}/",
                 string.IsNullOrWhiteSpace(c.Host.ProjectPath) ? c.Host.DocumentRoot : c.Host.ProjectPath);
         }).ToList();
@@ -487,8 +486,7 @@ public sealed class MonitorViewModel : ObservableObject, ILazyPage
             }
             RequestsAvailable = tick.RequestsAvailable;
 
-            var text = $"{Localized("Str.Monitor.RamShared", "Web server {0} · PHP {1}")}";
-            var summary = string.Format(text, SiteCardViewModel.Bytes(tick.WebServerBytes), SiteCardViewModel.Bytes(tick.PhpBytes));
+            var summary = string.Format(Localized("Str.Monitor.RamShared", "Web server {0} · PHP {1}"), SiteCardViewModel.Bytes(tick.WebServerBytes), SiteCardViewModel.Bytes(tick.PhpBytes));
             // The database is only added to the summary when it reports memory in use.
             if (tick.DatabaseBytes > 0)
             {

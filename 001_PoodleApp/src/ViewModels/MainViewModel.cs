@@ -954,8 +954,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     private async Task RepairApacheAsync()
     {
-        var service = _orchestrator[ServiceKind.Apache];
-        if (service is not ApacheController web)
+        if (_orchestrator[ServiceKind.Apache] is not ApacheController web)
         {
             return;
         }
@@ -1105,10 +1104,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             Page.Tools => Resolve<ToolsViewModel>(),
             Page.Terminal => Resolve<TerminalViewModel>(),
             Page.Frameworks => Resolve<FrameworksViewModel>(),
-            Page.PublicServer => OpenSites("public"),
+            Page.PublicServer => OpenSites(SitesViewModel.PublicTab),
             Page.Projects => Resolve<ProjectsViewModel>(),
             Page.Databases => Resolve<DatabasesViewModel>(),
-            Page.VirtualHosts => OpenSites("local"),
+            Page.VirtualHosts => OpenSites(SitesViewModel.LocalTab),
             Page.Notifications => Resolve<NotificationsViewModel>(),
             Page.Settings => Resolve<SettingsViewModel>(),
             _ => null,

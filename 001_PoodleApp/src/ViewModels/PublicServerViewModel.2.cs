@@ -342,7 +342,7 @@ public sealed class UltraSiteRow : ObservableObject
     }
 
     /// <summary>Deselects without telling the page.</summary>
-    internal void Unselect()
+    internal void DeselectQuietly()
     {
         // These quiet setters skip the page's selection handler and the free-slot check, so the
         // page must keep its own counts in step.

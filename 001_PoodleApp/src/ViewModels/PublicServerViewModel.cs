@@ -1205,8 +1205,7 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
                 ? "Starting Cloudflare Quick Tunnel…"
                 : "Starting ngrok tunnel…";
 
-            string publicName = host.ServerName;
-            PublicTunnelResult started = await _tunnel.StartAsync(provider, tunnelOrigin, publicName,
+            PublicTunnelResult started = await _tunnel.StartAsync(provider, tunnelOrigin, host.ServerName,
                 authtoken: provider == PublicTunnelProvider.Ngrok ? NgrokAuthtoken : null);
             NeedsAuthtoken = started.NeedsAuthtoken;
 
@@ -3556,7 +3555,7 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
                     if (PhpFor(host) is { } php)
                     {
                         // A cached Laravel config would keep the old APP_DEBUG, so it is rebuilt.
-                        await SiteBoosterLaravelRefreshAsync(php, SystemIO.Path.GetDirectoryName(env)!);
+                        await RefreshLaravelCacheAsync(php, SystemIO.Path.GetDirectoryName(env)!);
                     }
                 }
                 break;
@@ -3580,7 +3579,7 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
         LoadSecurity();
     }
 
-    private static async System.Threading.Tasks.Task SiteBoosterLaravelRefreshAsync(PhpVersion php, string project)
+    private static async System.Threading.Tasks.Task RefreshLaravelCacheAsync(PhpVersion php, string project)
     {
         // Rebuilt only when a config cache exists; there is none to clear otherwise.
         if (!SystemIO.File.Exists(SystemIO.Path.Combine(project, "bootstrap", "cache", "config.php")))
@@ -3748,7 +3747,7 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
             return;
         }
 
-        row.Unselect();
+        row.DeselectQuietly();
         OnRouteChanged();
         if (!IsRunning)
         {
@@ -3946,8 +3945,8 @@ public sealed class PublicServerViewModel : ObservableObject, ILazyPage
                     used++;
                 }
 
-                string address = map.TryGetValue(host.ServerName, out string? saw) && saw.Length > 0
-                    ? saw
+                string address = map.TryGetValue(host.ServerName, out string? savedAddress) && savedAddress.Length > 0
+                    ? savedAddress
                     : DefaultAddressFor(host.ServerName);
                 saved.Add((on, address, host.ServerName));
             }

@@ -1758,6 +1758,6 @@ public sealed class VirtualHostsViewModel : ObservableObject, ILazyPage
         while (cleaned.Contains("--", StringComparison.Ordinal))
             cleaned = cleaned.Replace("--", "-", StringComparison.Ordinal);
 
-        return (cleaned.Length == 0 ? "mysite" : cleaned) + ".poodle";
+        return (cleaned.Length == 0 ? "mysite" : cleaned) + LocalDomain.DotSuffix;
     }
 }
