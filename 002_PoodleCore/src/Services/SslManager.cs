@@ -806,9 +806,8 @@ public sealed partial class SslManager
 
         var lines = text.Split('\n');
         var depth = 0;
-        // Despite its name, this holds the index of the last LoadModule found.
-        int? firstLoad = null;  // last LoadModule at depth 0
-        int? firstSplit = null; // Include of httpd-vhosts.conf
+        int? lastLoadModule = null;  // last LoadModule at depth 0
+        int? vhostsInclude = null; // Include of httpd-vhosts.conf
 
         for (var i = 0; i < lines.Length; i++)
         {
@@ -828,12 +827,12 @@ public sealed partial class SslManager
             {
                 // This keeps overwriting, so after the loop it holds the last top-level
                 // LoadModule. The first one found is not kept.
-                firstLoad = i;
+                lastLoadModule = i;
             }
             else if ((IsDirective(t, "Include") || IsDirective(t, "IncludeOptional"))
                      && t.Contains("httpd-vhosts.conf", StringComparison.OrdinalIgnoreCase))
             {
-                firstSplit = i;
+                vhostsInclude = i;
                 // The scan stops at the vhosts include, so a LoadModule after it is never chosen.
                 // The block then always lands before the vhosts that need mod_ssl.
                 break;
@@ -843,8 +842,8 @@ public sealed partial class SslManager
         int resume;
         // The block goes on the line after the last LoadModule. For example, with the last
         // LoadModule at index 40, resume is 41.
-        if (firstLoad is int a) resume = a + 1;
-        else if (firstSplit is int s) resume = s;
+        if (lastLoadModule is int a) resume = a + 1;
+        else if (vhostsInclude is int s) resume = s;
         else return text.TrimEnd() + newline + newline + block;
 
         // Splitting on '\n' leaves any '\r' on its line, so joining with '\n' gives back the
