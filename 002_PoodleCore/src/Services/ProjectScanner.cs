@@ -26,14 +26,13 @@ public sealed class ProjectScanner(ISettingsStore settings) : IProjectScanner
             try { dirs = Directory.GetDirectories(root); }
             catch (UnauthorizedAccessException) { continue; }
 
-            var batch = dirs;
             const int parallel = 8;
-            for (var skip = 0; skip < batch.Length; skip += parallel)
+            for (var skip = 0; skip < dirs.Length; skip += parallel)
             {
                 // Cancellation is checked between batches; a running batch still completes before
                 // the token is observed here.
                 ct.ThrowIfCancellationRequested();
-                var window = batch.Skip(skip).Take(parallel).ToArray();
+                var window = dirs.Skip(skip).Take(parallel).ToArray();
                 var tasks = window.Select(dir => Task.Run(() => Identify(dir, port), ct)).ToArray();
                 var finished = await Task.WhenAll(tasks).ConfigureAwait(false);
                 foreach (var item in finished)
