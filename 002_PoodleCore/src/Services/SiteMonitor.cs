@@ -5,7 +5,7 @@ using Poodle.Core.Logging;
 namespace Poodle.Core.Services;
 
 /// <summary>
-/// The always-on half of the Sites tab's "is it fast?" check (Requirements §14.2): while Poodle runs it
+/// The always-on half of the Sites tab's "is it fast?" check: while Poodle runs it
 /// keeps a small per-site record of the last how-long reading -- timed against THAT site's own vhost on the
 /// loopback interface, so it can't be confused by anything you're typing into a browser -- and of how many
 /// page requests arrived since the last reading, counted from each server's rotating request log. Nothing
