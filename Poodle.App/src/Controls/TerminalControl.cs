@@ -1038,14 +1038,7 @@ public sealed class TerminalControl : FrameworkElement
 
         if (reportMouse)
         {
-            var p = e.GetPosition(this);
-            var (row, col) = CellAt(new Point(p.X - _cellW / 2, p.Y));
-            int screenRow;
-            lock (_session.Screen.SyncRoot)
-            {
-                screenRow = row - (_session.Screen.ScrollbackCount - _offset);
-                col = Math.Min(col, _session.Screen.Cols - 1);
-            }
+            var (screenRow, col) = ReportCell(e.GetPosition(this));
             // Mouse reports send one wheel event per 3 lines, which is one per notch.
             for (int i = 0; i < Math.Max(1, lines / 3); i++)
                 _session.Write($"\u001b[<{(e.Delta > 0 ? 64 : 65)};{col + 1};{screenRow + 1}M");
@@ -1083,19 +1076,21 @@ public sealed class TerminalControl : FrameworkElement
         };
         if (code < 0) return false;
 
-        // The half-cell shift turns CellAt's boundary rounding into the cell under the pointer.
-        var (row, col) = CellAt(new Point(p.X - _cellW / 2, p.Y));
-        int screenRow;
-        lock (_session.Screen.SyncRoot)
-        {
-            screenRow = row - (_session.Screen.ScrollbackCount - _offset);
-            col = Math.Min(col, _session.Screen.Cols - 1);
-        }
+        var (screenRow, col) = ReportCell(p);
         // SGR reports use M for press and m for release, so the program can tell which button was
         // let go.
         _session.Write($"\u001b[<{code};{Math.Max(1, col + 1)};{screenRow + 1}{(pressed ? 'M' : 'm')}");
         e.Handled = true;
         return true;
+    }
+
+    /// <summary>The screen row and column under the pointer, as mouse reports name them.</summary>
+    (int Row, int Col) ReportCell(Point p)
+    {
+        // The half-cell shift turns CellAt's boundary rounding into the cell under the pointer.
+        var (row, col) = CellAt(new Point(p.X - _cellW / 2, p.Y));
+        lock (_session!.Screen.SyncRoot)
+            return (row - (_session.Screen.ScrollbackCount - _offset), Math.Min(col, _session.Screen.Cols - 1));
     }
 
     // -------------------------------------------------------------------------
