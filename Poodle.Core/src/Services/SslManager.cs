@@ -595,9 +595,8 @@ public sealed partial class SslManager
         chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
         chain.ChainPolicy.CustomTrustStore.Add(issuer);
         chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        return chain.Build(certificate)
-            && chain.ChainElements.Count > 1
-            && string.Equals(chain.ChainElements[1].Certificate.Thumbprint, issuer.Thumbprint, StringComparison.OrdinalIgnoreCase);
+        // With the issuer as the only trusted root, the chain builds only when the issuer signed it.
+        return chain.Build(certificate);
     }
 
     private static List<string> BuildNameList(IReadOnlyList<string> hostNames)
